@@ -462,7 +462,38 @@ namespace mibelia
         /// </summary>
         public void checkForSanyoConnection()
         {
+            lock (_locker)
+            {
+                _isSanyoConnection = false;
 
+                bool connState = IsOpen;
+                try
+                {
+                    if (!connState)
+                    {
+                        Open();
+                        if (!IsOpen) { return; }
+                    }
+
+                    // The status read answers one status code, ended by a carriage return.
+                    Write("CR0\r");
+
+                    Thread.Sleep(100);
+
+                    string resp = ReadExisting().Trim('\r', '\n');
+
+                    if (!connState) Close();
+
+                    string[] statusCodes = { "00", "80", "40", "20", "10", "28", "88", "24", "04", "21", "81" };
+                    if (Array.IndexOf(statusCodes, resp) < 0) return;
+                }
+                catch (Exception e)
+                {
+                    if (!connState) Close();
+                    return;
+                }
+                _isSanyoConnection = true;
+            }
         }
 
 

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System;
 using System.Text;
 using mibelia.LogBase;
-using TcpLib;
 using System.IO;
 using System.Diagnostics;
 

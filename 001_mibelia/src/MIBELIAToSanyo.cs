@@ -378,58 +378,58 @@ namespace mibelia
                     switch (b)
                     {
                         case 0:
-                            command = _mibeliaConfig.CmdsPOWERON.ToString();
+                            command = _mibeliaConfig.CmdsPOWERON.Aggregate((a, b) => a + " " + b);
                             break;
                         case 1:
-                            command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                            command = _mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
                             break;
                         case 2:
                             break;
                         case 4:
-                            command = _mibeliaConfig.CmdsHDMI.ToString();
+                            command = _mibeliaConfig.CmdsHDMI.Aggregate((a, b) => a + " " + b);
                             break;
                         case 12:
-                            command = _mibeliaConfig.CmdsBLANK.ToString();
+                            command = _mibeliaConfig.CmdsBLANK.Aggregate((a, b) => a + " " + b);
                             break;
                         case 13:
-                            command = _mibeliaConfig.CmdsUNBLANK.ToString();
+                            command = _mibeliaConfig.CmdsUNBLANK.Aggregate((a, b) => a + " " + b);
                             break;
                         case 14:
-                            command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                            command = _mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
                             break;
 
                         case 18:
-                            command = _mibeliaConfig.CmdsIMAGEREAL.ToString();
+                            command = _mibeliaConfig.CmdsIMAGEREAL.Aggregate((a, b) => a + " " + b);
                             break;
                         case 60:
-                            command = _mibeliaConfig.CmdsSTATUSREAD.ToString();
+                            command = _mibeliaConfig.CmdsSTATUSREAD.Aggregate((a, b) => a + " " + b);
                             break;
 
                         case 160:
-                            command = _mibeliaConfig.CmdsLAMPMODENORMAL.ToString();
+                            command = _mibeliaConfig.CmdsLAMPMODENORMAL.Aggregate((a, b) => a + " " + b);
                             break;
 
                         case 170:
-                            command = _mibeliaConfig.Cmds3DON.ToString();
+                            command = _mibeliaConfig.Cmds3DON.Aggregate((a, b) => a + " " + b);
                             break;
                         case 171:
-                            command = _mibeliaConfig.Cmds3DNVIDIA.ToString();
+                            command = _mibeliaConfig.Cmds3DNVIDIA.Aggregate((a, b) => a + " " + b);
                             break;
                         case 172:
-                            command = _mibeliaConfig.Cmds3DOFF.ToString();
+                            command = _mibeliaConfig.Cmds3DOFF.Aggregate((a, b) => a + " " + b);
                             break;
 
                         case 200:
-                            command = _mibeliaConfig.CmdsMONODYNAMIC.ToString();
+                            command = _mibeliaConfig.CmdsMONODYNAMIC.Aggregate((a, b) => a + " " + b);
                             break;
                         case 201:
-                            command = _mibeliaConfig.CmdsSTEREOREAL.ToString();
+                            command = _mibeliaConfig.CmdsSTEREOREAL.Aggregate((a, b) => a + " " + b);
                             break;
                         case 202:
-                            command = _mibeliaConfig.CmdsSTEREODYNAMIC.ToString();
+                            command = _mibeliaConfig.CmdsSTEREODYNAMIC.Aggregate((a, b) => a + " " + b);
                             break;
                         case 203:
-                            command = _mibeliaConfig.CmdsMONOREAL.ToString();
+                            command = _mibeliaConfig.CmdsMONOREAL.Aggregate((a, b) => a + " " + b);
                             break;
 
                         case 204:

@@ -32,7 +32,7 @@ namespace mibelia
                 _connections = new List<MIBELIAViewsonicConnection>();
                 foreach (var port in _currentBeamerSerialPorts)
                     _connections.Add(new MIBELIAViewsonicConnection(logger, port, 5000, true, _mibeliaConfig.SerialSpeed, Parity.None, 8,
-                        StopBits.One));
+                        StopBits.One) { ViewsonicCMDs = _mibeliaConfig.ViewsonicCMDs });
                 _syncOnBarriers = true;
             }
         }
@@ -459,7 +459,7 @@ namespace mibelia
                     logger.Info($"\t + {port}\n");
                     _currentBeamerSerialPorts.Add(port);
                     var conn = new MIBELIAViewsonicConnection(logger, port, 5000, true, _mibeliaConfig.SerialSpeed, Parity.None, 8,
-                        StopBits.One);
+                        StopBits.One) { ViewsonicCMDs = _mibeliaConfig.ViewsonicCMDs };
 
                     conn.Open();
                     _connections.Add(conn);
@@ -1148,7 +1148,7 @@ namespace mibelia
         private int do3DSync(ObservableCollection<bool> selectedConnections)
         {
             var tcpClient = new TcpClient();
-            tcpClient.Connect("192.168.100.100", 60001);
+            tcpClient.Connect(_mibeliaConfig.StereoControllerIP, _mibeliaConfig.StereoControllerPort);
             var stream = tcpClient.GetStream();
 
             var color_neutral = new[] {0f, 0f, 0f, 1f};

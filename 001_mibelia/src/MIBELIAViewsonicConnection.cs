@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 
 namespace mibelia
 {
@@ -306,8 +308,8 @@ namespace mibelia
 
         public byte[] Read()
         {
-            // The empty array is the result for every non-data case: not connected, COM link,
-            // unknown method, timeout or exception.
+            // The empty array is the result for every non-data case: not connected, unknown
+            // method, timeout or exception.
             byte[] result = new byte[] { };
             lock (_locker)
             {
@@ -318,8 +320,16 @@ namespace mibelia
                 {
                     switch (_communicationMethod)
                     {
-                        // Over COM nothing is read and the empty array is returned.
+                        // Over COM, as over the network: wait up to the read timeout for a
+                        // reply, then take the bytes that have arrived.
                         case (int)MIBELIAConnectionType.ConnectionViaCOM:
+                            DateTime comDeadline = DateTime.Now.AddMilliseconds(_readTimeout);
+                            while (DateTime.Now < comDeadline && _comConnection.Available() == 0) { }
+                            Thread.Sleep(50);
+                            List<byte> reply = new List<byte>();
+                            while (_comConnection.Available() > 0)
+                                reply.Add((byte)_comConnection.ReadByte());
+                            result = reply.ToArray();
                             break;
                         case (int)MIBELIAConnectionType.ConnectionViaNetwork:
                             // Integer division truncates the timeout to whole seconds before the

@@ -314,6 +314,17 @@ namespace Snakes.ImageHandling
             GC.KeepAlive(this);
         }
 
+        /// <summary>
+        /// Sets every byte of the image data, Stride x Height, to value. The image must be locked.
+        /// </summary>
+        public void Clear(byte value)
+        {
+            byte* data = Data;
+            int length = Stride * bitmap.Height;
+            for (int i = 0; i < length; i++)
+                data[i] = value;
+        }
+
         private delegate void Morph_Func_Border_Delegate(byte* Im, byte* Om, int w);
         public void Erode_Ones()
         {

@@ -156,6 +156,44 @@ namespace Snakes.ImageHandling
 		}
 
 		/// <summary>
+		/// Follows the border of the region from start with four neighbours, adding each border
+		/// pixel and marking it visited. Each search after a step starts at (Delta + 3) % 4, so the
+		/// background stays on the left. Tracing stops back at the start pixel when the next step
+		/// would repeat the first one; an isolated pixel is a one-point contour.
+		/// </summary>
+		private void TraceContour(ContourTracer.DirectionalPoint start, ArrayList contour)
+		{
+			System.Drawing.Point first = start.Pixel;
+			ContourTracer.DirectionalPoint DP = new ContourTracer.DirectionalPoint();
+			DP.Pixel = first;
+			DP.Delta = start.Delta;
+			contour.Add(first);
+			this.visitedRegion.SetBit(first.X, first.Y);
+			this.FindSuccessor(DP);
+			if (DP.Pixel == first)
+				return;
+			System.Drawing.Point second = DP.Pixel;
+			System.Drawing.Point current = first;
+			while (true)
+			{
+				if (DP.Pixel != current)
+				{
+					if (current == first && DP.Pixel == second && contour.Count > 1)
+					{
+						// The start pixel was added again on arrival; it already opens the list.
+						contour.RemoveAt(contour.Count - 1);
+						break;
+					}
+					current = DP.Pixel;
+					contour.Add(current);
+					this.visitedRegion.SetBit(current.X, current.Y);
+				}
+				DP.Delta = (DP.Delta + 3) % 4;
+				this.FindSuccessor(DP);
+			}
+		}
+
+		/// <summary>
 		/// Tries Delta, Delta+1 and Delta+2, and never Delta+3, marking each background neighbour
 		/// tested. On success it moves the point and keeps the direction that found the pixel.
 		/// After three misses the pixel stays and Delta has advanced by 3 mod 4.
