@@ -98,8 +98,7 @@ namespace System.Management
 
     public class ManagementEventWatcher
     {
-        private Timer _timer;
-        private string _ports = string.Empty;
+        private volatile bool _running;
 
         public ManagementEventWatcher(WqlEventQuery query) { }
 
@@ -107,25 +106,27 @@ namespace System.Management
 
         public void Start()
         {
-            _ports = string.Join(" ", ManagementObjectSearcher.SerialPorts());
-            _timer = new Timer(_ => Poll(), null, 500, Timeout.Infinite);
+            _running = true;
+            string ports = string.Join(" ", ManagementObjectSearcher.SerialPorts());
+            new Thread(() =>
+            {
+                // The next look starts only after this one, and its handlers, have finished.
+                while (_running)
+                {
+                    Thread.Sleep(500);
+                    string now = string.Join(" ", ManagementObjectSearcher.SerialPorts());
+                    if (_running && now != ports)
+                    {
+                        ports = now;
+                        EventArrived?.Invoke(this, new EventArrivedEventArgs());
+                    }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         public void Stop()
         {
-            _timer?.Dispose();
-        }
-
-        private void Poll()
-        {
-            // The next look starts only after this one, and its handlers, have finished.
-            string ports = string.Join(" ", ManagementObjectSearcher.SerialPorts());
-            if (ports != _ports)
-            {
-                _ports = ports;
-                EventArrived?.Invoke(this, new EventArrivedEventArgs());
-            }
-            _timer.Change(500, Timeout.Infinite);
+            _running = false;
         }
     }
 }

@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using Devices;
+using Xunit;
+
+namespace mibelia.Tests
+{
+    public class SanyoWallTests
+    {
+        private static MIBELIAConfiguration Sanyo(int method, int localPort)
+        {
+            MIBELIAConfiguration config = Bench.Settings();
+            config.CommunicationMethod = method;
+            config.LocalPort = localPort;
+            config.CmdsPOWERON = new List<string> { "C00" };
+            config.CmdsPOWEROFF = new List<string> { "C01" };
+            config.CmdsSTATUSREAD = new List<string> { "CR0" };
+            return config;
+        }
+
+        [Fact]
+        public void ByteCommandsBecomeTheConfiguredCommandsAndTheRepliesAreAnswered()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Sanyo(1, 47600);
+                config.BeamerTCPPort = 47601;
+                Device projector = bench.Tcp(47601, "sanyo");
+                bench.Start(config);
+
+                Assert.Equal("1127.0.0.1:00 \n\r", Bench.AskLine(47600, "\u0000"));
+                Assert.Equal("1127.0.0.1:00 \n\r", Bench.AskLine(47600, "\u003c"));
+                Assert.Equal("1127.0.0.1:80 \n\r", Bench.AskLine(47600, "\u0001"));
+                Assert.Equal(new[] { "C00", "CR0", "C01" }, projector.ReceivedSoFar());
+            }
+        }
+
+        [Fact]
+        public void AProjectorThatDoesNotAnswerGivesErr()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Sanyo(1, 47610);
+                config.BeamerTCPPort = 47611;
+                bench.Start(config);
+
+                Assert.Equal("1127.0.0.1:ERR \n\r", Bench.AskLine(47610, "\u003c"));
+                Assert.Contains("Failed to connect to 127.0.0.1:47611", bench.Logger.LogText);
+            }
+        }
+
+        [Fact]
+        public void TheSerialWallFindsItsProjectorsAndCommandsThemAll()
+        {
+            using (Bench bench = new Bench())
+            {
+                bench.Pty(41, "sanyo");
+                bench.Pty(42, "sanyo");
+                bench.Pty(43, null);
+                Program program = bench.Start(Sanyo(0, 47620));
+                Assert.Equal(new[] { "COM41", "COM42" }, program.Config.DynamicBeamerSerialPorts);
+
+                string reply = Bench.AskLine(47620, "\u0000");
+                Assert.StartsWith("2", reply);
+                Assert.Contains("COM41:00 ", reply);
+                Assert.Contains("COM42:00 ", reply);
+            }
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System.Linq;
+using System.Text;
+using Devices;
+using Xunit;
+
+namespace mibelia.Tests
+{
+    public class ViewsonicWallTests
+    {
+        private const string PowerOn = "06 14 00 04 00 34 11 00 00 5D";
+        private const string PowerRead = "07 14 00 05 00 34 00 00 11 00 5E";
+
+        [Fact]
+        public void ByteCommandsReachTheProjectorOnTheNetworkAndTheViewModeIsAnswered()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Bench.Settings();
+                config.LocalPort = 47400;
+                config.BeamerTCPPort = 47401;
+                Device projector = bench.Tcp(47401, "viewsonic");
+                bench.Start(config);
+
+                Bench.Tell(47400, new byte[] { 0 }, () => projector.ReceivedSoFar().Contains(PowerRead));
+                Assert.Equal(new[] { PowerOn, PowerRead }, projector.ReceivedSoFar());
+                Bench.WaitFor(() => bench.Logger.LogText.Contains("PWR_ON") && bench.Logger.LogText.Contains("(ON)"));
+
+                // Stereo real: 3D_FS CMODE_USR1 CTEMP_6500 BCOLR_OFF, answered with its index 0.
+                Assert.Equal(0, Bench.AskByte(47400, 200));
+                Assert.Equal(6, projector.ReceivedSoFar().Count);
+                // The view-mode query reads CTEMP, BCOLR, 3D and CMODE: 3D FS is stereo (0).
+                Assert.Equal(0, Bench.AskByte(47400, 100));
+                Assert.Equal(10, projector.ReceivedSoFar().Count);
+                // Mono dynamic sets CMODE STD, which the query does not accept as a view mode: it
+                // sends the default mode (4 frames) and answers 2.
+                Assert.Equal(3, Bench.AskByte(47400, 203));
+                Assert.Equal(2, Bench.AskByte(47400, 100));
+                Assert.Equal(22, projector.ReceivedSoFar().Count);
+            }
+        }
+
+        [Fact]
+        public void UnknownByteAndUnknownCommandNameSendNothingAndTheClientIsStillServed()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Bench.Settings();
+                config.LocalPort = 47410;
+                config.BeamerTCPPort = 47411;
+                Device projector = bench.Tcp(47411, "viewsonic");
+                bench.Start(config);
+
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 47410))
+                {
+                    var stream = client.GetStream();
+                    stream.Write(new byte[] { 3 }, 0, 1);
+                    Bench.WaitFor(() => bench.Logger.LogText.Contains("Received an invalid _receivedStr"));
+                    byte[] unknown = Encoding.ASCII.GetBytes("NO_SUCH_CMD");
+                    stream.Write(unknown, 0, unknown.Length);
+                    Bench.WaitFor(() => bench.Logger.LogText.Contains("Received command: NO_SUCH_CMD"));
+                    byte[] query = Encoding.ASCII.GetBytes("PWR?");
+                    stream.Write(query, 0, query.Length);
+                    Bench.WaitFor(() => bench.Logger.LogText.Contains("(OFF)"));
+                }
+                Assert.Equal(new[] { PowerRead }, projector.ReceivedSoFar());
+            }
+        }
+
+        [Fact]
+        public void ByteCommandsReachTheProjectorsOnSerialLines()
+        {
+            using (Bench bench = new Bench())
+            {
+                Device left = bench.Pty(21, "viewsonic");
+                Device right = bench.Pty(22, "viewsonic");
+                MIBELIAConfiguration config = Bench.Settings();
+                config.CommunicationMethod = 6;
+                config.LocalPort = 47420;
+                config.DynamicBeamerSerialPorts = new System.Collections.Generic.List<string> { "COM21", "COM22" };
+                // The serial wall's ports come from the autodetection, which the Viewsonic probe
+                // cannot pass (see the README): the controller is made as Program makes it.
+                MIBELIAToViewsonic wall = new MIBELIAToViewsonic(config, bench.Logger);
+                Assert.True(wall.StartTCPServer());
+
+                Bench.Tell(47420, new byte[] { 0 }, () => left.ReceivedSoFar().Contains(PowerRead) && right.ReceivedSoFar().Contains(PowerRead));
+                Bench.WaitFor(() => bench.Logger.LogText.Contains("COM21: PWR_ON") && bench.Logger.LogText.Contains("COM22: PWR_ON"));
+                Assert.Equal(2, bench.Logger.LogText.Split('\n').Count(l => l.Contains(": PWR_ON") && l.Contains("(ON)")));
+            }
+        }
+    }
+}
