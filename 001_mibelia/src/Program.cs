@@ -65,7 +65,6 @@ namespace mibelia
                 SerialPortManager = new SerialPortManager();
                 SerialPortManager.DiscoverSerialDevices();
                 SortSerialPorts();
-                SerialPortManager.Changed += OnSerialPortsChanged;
             }
 
             if (Config.AVRCommunicationMethod == 1 || Config.AVRCommunicationMethod == 2)
@@ -113,6 +112,8 @@ namespace mibelia
             }
             if (!started)
                 logger.Error($"The wall's TCP server could not start on {Config.LocalIP}:{Config.LocalPort}.\n");
+            if (SerialPortManager != null)
+                SerialPortManager.Changed += OnSerialPortsChanged;
         }
 
         public void Stop()
@@ -127,25 +128,32 @@ namespace mibelia
 
         private void OnSerialPortsChanged(object sender, EventArgs e)
         {
-            SortSerialPorts();
-            if (AVRAutodetection)
-                MibeliaToAVR?.UpdateAVRPortList(new List<string>(Config.DynamicAVRPorts));
-
-            List<string> wallPorts = new List<string>(Config.DynamicBeamerSerialPorts);
-            switch (Config.CommunicationMethod)
+            try
             {
-                case 0:
-                    MibeliaToSanyo.UpdateSanyoPortList(wallPorts);
-                    break;
-                case CyrotixCommunication.BINDING:
-                    MibeliaToBenq.UpdateBenqPortList(wallPorts);
-                    break;
-                case 5:
-                    MibeliaToCyrotix.UpdateCyrotixPortList(wallPorts);
-                    break;
-                case 6:
-                    MibeliaToViewsonic.UpdateViewsonicPortList(wallPorts);
-                    break;
+                SortSerialPorts();
+                if (AVRAutodetection)
+                    MibeliaToAVR.UpdateAVRPortList(new List<string>(Config.DynamicAVRPorts));
+
+                List<string> wallPorts = new List<string>(Config.DynamicBeamerSerialPorts);
+                switch (Config.CommunicationMethod)
+                {
+                    case 0:
+                        MibeliaToSanyo.UpdateSanyoPortList(wallPorts);
+                        break;
+                    case CyrotixCommunication.BINDING:
+                        MibeliaToBenq.UpdateBenqPortList(wallPorts);
+                        break;
+                    case 5:
+                        MibeliaToCyrotix.UpdateCyrotixPortList(wallPorts);
+                        break;
+                    case 6:
+                        MibeliaToViewsonic.UpdateViewsonicPortList(wallPorts);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Updating the serial connection(s) failed: ", ex.Message + "\n");
             }
         }
 
