@@ -24,6 +24,11 @@ namespace mibelia
         public MIBELIAToViewsonic MibeliaToViewsonic;
         public SerialPortManager SerialPortManager;
         /// <summary>
+        /// The port lists of the window's Ports tab; null while there is no window.
+        /// </summary>
+        public AVRViewModel AVRViewModel;
+        public CommandViewModel CommandViewModel;
+        /// <summary>
         /// What each port found so far answered to: "AVR", "wall" or nothing.
         /// </summary>
         private readonly Dictionary<string, string> _probedPorts = new Dictionary<string, string>();
@@ -173,6 +178,7 @@ namespace mibelia
             Config.DynamicBeamerSerialPorts = ports.Where(p => _probedPorts[p] == "wall").ToList();
             logger.Info("Autodetected AVR port(s): ", Config.DynamicAVRPorts);
             logger.Info("Autodetected projector port(s): ", Config.DynamicBeamerSerialPorts);
+            ShowPorts();
         }
 
         private string ProbePort(string port)
@@ -222,8 +228,27 @@ namespace mibelia
             return false;
         }
 
+        /// <summary>
+        /// Shows the ports in use on the window's Ports tab.
+        /// </summary>
+        private void ShowPorts()
+        {
+            if (AVRViewModel == null)
+                return;
+            AVRViewModel.PortList = Config.AVRCommunicationMethod == 2 ? Config.DynamicAVRPorts : Config.AVRPorts;
+            CommandViewModel.PortList = WallAutodetection ? Config.DynamicBeamerSerialPorts
+                : Config.CommunicationMethod == 4 ? Config.BeamerSerialPorts : Config.BeamerIPs;
+        }
+
+        /// <summary>
+        /// WPF runs on Windows only, so its types stay inside this method.
+        /// </summary>
         private void ShowMainWindow()
         {
+            AVRViewModel = new AVRViewModel();
+            CommandViewModel = new CommandViewModel();
+            ShowPorts();
+            new System.Windows.Application().Run(new Views.MainWindow(this));
         }
     }
 }
