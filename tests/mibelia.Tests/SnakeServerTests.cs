@@ -81,10 +81,11 @@ namespace mibelia.Tests
         }
 
         [Fact]
-        public void AMissingOrUnreadableImageAnswersErrAndShowsNoSnake()
+        public void AMissingUnreadableOrDarkImageAnswersErrAndShowsNoSnake()
         {
             string notAnImage = Path.GetTempFileName();
             File.WriteAllText(notAnImage, "no image");
+            string darkImage = Path.Combine(Path.GetTempPath(), "snake-dark-" + Guid.NewGuid() + ".png");
             SnakeServer server = new SnakeServer { snakeBarrier = new Barrier(2), newSnake = new Contour() };
             List<string> log = new List<string>();
             bool shown = false;
@@ -99,12 +100,17 @@ namespace mibelia.Tests
                 Assert.Contains(log, m => m.Contains("image not found: /no/such/wall.png"));
                 Assert.Equal("ERR", Ask(47312, notAnImage));
                 Assert.Contains(log, m => m.Contains("cannot read image"));
+                using (Bitmap dark = new Bitmap(20, 20))
+                    dark.Save(darkImage, ImageFormat.Png);
+                Assert.Equal("ERR", Ask(47312, darkImage));
+                Assert.Contains(log, m => m.Contains("no contour found"));
                 Assert.False(shown);
             }
             finally
             {
                 server.StopMainLoop();
                 File.Delete(notAnImage);
+                File.Delete(darkImage);
             }
         }
     }

@@ -37,15 +37,18 @@ namespace mibelia.Tests
 
                 // Sync signal, stability and the resync each count 1.
                 Assert.Equal(3, Bench.AskByte(47980, 0xFD));
+                Bench.WaitFor(() => left.ReceivedSoFar().Count == 2);
                 Assert.Equal(new[] { SwapOff, SwapOn }, left.ReceivedSoFar());
                 // The right projector measures 150, over the threshold: its eyes are not swapped.
                 Assert.Equal(new[] { SwapOff }, right.ReceivedSoFar());
                 Assert.Contains("Measured brightness: 50 150", bench.Logger.LogText);
+                Bench.WaitFor(() => stereo.ReceivedSoFar().Count == 4);
                 Assert.Equal(new[] { "2 5", "53 2 (0,0,0,1) (1,1,1,1)", "53 0 (0,0,0,1)", "2 1" }, stereo.ReceivedSoFar());
 
                 Assert.Equal(1, Bench.AskByte(47980, 0xFA));
                 Assert.Equal(1, Bench.AskByte(47980, 0xFB));
                 Assert.Equal(1, Bench.AskByte(47980, 0xFC));
+                Bench.WaitFor(() => left.ReceivedSoFar().Count == 4);
                 Assert.Equal(new[] { SwapOff, SwapOn, SwapOff, SwapOn }, left.ReceivedSoFar());
             }
         }
@@ -65,6 +68,7 @@ namespace mibelia.Tests
 
                 Assert.Equal(0, Bench.AskByte(47990, 0xFC));
                 Assert.Contains("Error while measuring brightness", bench.Logger.LogText);
+                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 1);
                 Assert.Equal(new[] { SwapOff }, projector.ReceivedSoFar());
             }
         }

@@ -27,7 +27,7 @@ namespace mibelia.Tests
 
                 // Stereo real: 3D_FS CMODE_USR1 CTEMP_6500 BCOLR_OFF, answered with its index 0.
                 Assert.Equal(0, Bench.AskByte(47400, 200));
-                Assert.Equal(6, projector.ReceivedSoFar().Count);
+                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 6);
                 // The view-mode query reads CTEMP, BCOLR, 3D and CMODE: 3D FS is stereo (0).
                 Assert.Equal(0, Bench.AskByte(47400, 100));
                 Assert.Equal(10, projector.ReceivedSoFar().Count);
@@ -35,7 +35,7 @@ namespace mibelia.Tests
                 // sends the default mode (4 frames) and answers 2.
                 Assert.Equal(3, Bench.AskByte(47400, 203));
                 Assert.Equal(2, Bench.AskByte(47400, 100));
-                Assert.Equal(22, projector.ReceivedSoFar().Count);
+                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 22);
             }
         }
 
