@@ -40,6 +40,20 @@ namespace mibelia.Tests
             return program;
         }
 
+        /// <summary>
+        /// The shipped settings: a Viewsonic wall serving localPort, its projector stand-in on
+        /// localPort + 1.
+        /// </summary>
+        public Device StartShippedWall(int localPort)
+        {
+            MIBELIAConfiguration config = Settings();
+            config.LocalPort = localPort;
+            config.BeamerTCPPort = localPort + 1;
+            Device projector = Tcp(localPort + 1, "viewsonic");
+            Start(config);
+            return projector;
+        }
+
         public Device Tcp(int port, string mode, params string[] options)
         {
             Device device = Devices.Program.Create(mode, Options(options));

@@ -11,11 +11,7 @@ namespace mibelia.Tests
         {
             using (Bench bench = new Bench())
             {
-                MIBELIAConfiguration config = Bench.Settings();
-                config.LocalPort = 47900;
-                config.BeamerTCPPort = 47901;
-                Device projector = bench.Tcp(47901, "viewsonic");
-                bench.Start(config);
+                Device projector = bench.StartShippedWall(47900);
                 File.Delete("shutdown.log");
                 File.Delete("shutdownscript.bat");
 

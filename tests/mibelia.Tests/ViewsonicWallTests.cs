@@ -15,11 +15,7 @@ namespace mibelia.Tests
         {
             using (Bench bench = new Bench())
             {
-                MIBELIAConfiguration config = Bench.Settings();
-                config.LocalPort = 47400;
-                config.BeamerTCPPort = 47401;
-                Device projector = bench.Tcp(47401, "viewsonic");
-                bench.Start(config);
+                Device projector = bench.StartShippedWall(47400);
 
                 Bench.Tell(47400, new byte[] { 0 }, () => projector.ReceivedSoFar().Contains(PowerRead));
                 Assert.Equal(new[] { PowerOn, PowerRead }, projector.ReceivedSoFar());
@@ -44,11 +40,7 @@ namespace mibelia.Tests
         {
             using (Bench bench = new Bench())
             {
-                MIBELIAConfiguration config = Bench.Settings();
-                config.LocalPort = 47410;
-                config.BeamerTCPPort = 47411;
-                Device projector = bench.Tcp(47411, "viewsonic");
-                bench.Start(config);
+                Device projector = bench.StartShippedWall(47410);
 
                 using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 47410))
                 {
