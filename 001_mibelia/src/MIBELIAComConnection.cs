@@ -566,8 +566,8 @@ namespace mibelia
                         if (!IsOpen) { return; }
                     }
 
-                    // This uses the same send, wait 100 ms and match on "pow" or "PWR" sequence as
-                    // the Cyrotix probe.
+                    // Send, wait 100 ms and match on the binary frame a Viewsonic answers a read with
+                    // (05 14 00 03 ..., as MIBELIAToViewsonic reads the PWR? reply).
                     Write(command);
 
                     Thread.Sleep(100);
@@ -576,7 +576,7 @@ namespace mibelia
 
                     if (!connState) Close();
 
-                    if (!resp.Contains("pow") && !resp.Contains("PWR")) return;
+                    if (!resp.Contains("\u0005\u0014\u0000\u0003")) return;
                 }
                 catch (Exception e)
                 {

@@ -227,7 +227,8 @@ namespace mibelia
         public void Connect()
         {
             foreach (MIBELIAComConnection conn in _connections)
-                conn.Open();
+                try { conn.Open(); }
+                catch (Exception e) { logger.Error(string.Format("Cannot open the AVR port {0}: ", conn.port), e.Message + "\n"); }
         }
 
 
@@ -332,7 +333,8 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                command = TrimString(command);
+                if (command?.Length > 1)
+                    command = TrimString(command);
 
                 if (string.IsNullOrEmpty(command))
                     return;

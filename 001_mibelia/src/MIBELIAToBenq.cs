@@ -226,6 +226,7 @@ namespace mibelia
             if (!conn.IsConnected())
             {
                 info += "(Failed to connect to " + conn.Peer + ")\n";
+                if (_syncOnBarriers) { barrier.SignalAndWait(); barrier.SignalAndWait(); }
             }
             else
             {
@@ -526,7 +527,7 @@ namespace mibelia
             byte viewMode = 255;
             try
             {
-                string _refIP = _mibeliaConfig.BeamerIPs[0];
+                string _refIP = _connections[0].port;
 
                 // 3d?
                 List<Tuple<string, string>> ans = new List<Tuple<string, string>>();

@@ -241,11 +241,6 @@ public partial class MIBELIAToCyrotix
         if (conn == null || String.IsNullOrEmpty(command))
             return;
 
-        conn.Open();
-        conn.SetTimeouts(_timeout, _timeout);
-        conn.DiscardBuffers(); 
-
-
         string answer = "ERR";
         string log = string.Empty;
 
@@ -255,6 +250,9 @@ public partial class MIBELIAToCyrotix
             if (_syncOnBarriers)
                 _barrierStart.SignalAndWait();
 
+            conn.Open();
+            conn.SetTimeouts(_timeout, _timeout);
+            conn.DiscardBuffers(); 
 
             if (_mibeliaConfig.NewCyrotixCommandSet == 0)
             {

@@ -63,7 +63,7 @@ namespace mibelia
                     int bytesRead = conn.Read(buffer, 0, _bufferSize);
                     if (bytesRead > 0)
                     {
-                        _receivedStr += Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                        _receivedStr += Encoding.GetEncoding(28591).GetString(buffer, 0, bytesRead);
 
                         if ((_receivedStr.Length == 1) || (_receivedStr.IndexOf("!") >= 0) )
                         {

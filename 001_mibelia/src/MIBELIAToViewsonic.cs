@@ -247,9 +247,9 @@ namespace mibelia
                                 if (setView)
                                 {
                                     answer = 0xff;
-                                    var refPort = _mibeliaConfig.BeamerIPs[0];
                                     processFunc("CTEMP?");
                                     answers = getAnswersFunc();
+                                    var refPort = answers[0].Item1;
                                     var t6500 = answers.Find(s => s.Item1.Equals(refPort) && s.Item2.Contains("6500"));
                                     var is6500 = isGood(answers, t6500);
 
@@ -638,6 +638,7 @@ namespace mibelia
             if (!conn.IsConnected())
             {
                 logString += "(Failed to connect to " + conn.Peer + ")";
+                if (_syncOnBarriers) { _barrierStart.SignalAndWait(); _barrierEnd.SignalAndWait(); }
             }
 
             else

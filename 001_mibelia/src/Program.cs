@@ -113,7 +113,8 @@ namespace mibelia
                     break;
                 default:
                     logger.Info("The projector communication module is disabled.\n");
-                    return;
+                    started = true;
+                    break;
             }
             if (!started)
                 logger.Error($"The wall's TCP server could not start on {Config.LocalIP}:{Config.LocalPort}.\n");
@@ -248,7 +249,11 @@ namespace mibelia
             AVRViewModel = new AVRViewModel();
             CommandViewModel = new CommandViewModel();
             ShowPorts();
-            new System.Windows.Application().Run(new Views.MainWindow(this));
+            // The window is made once the application runs, so that its commands see the dispatcher's
+            // SynchronizationContext.
+            System.Windows.Application app = new System.Windows.Application();
+            app.Startup += (s, e) => new Views.MainWindow(this).Show();
+            app.Run();
         }
     }
 }

@@ -151,7 +151,7 @@ namespace Devices
             {
                 case "benq":
                 case "cyrotix":
-                    return new KeyValueProjector();
+                    return new KeyValueProjector(mode == "benq");
                 case "sanyo":
                     return new SanyoProjector();
                 case "viewsonic":

@@ -7,15 +7,19 @@ namespace Devices
 {
     /// <summary>
     /// Benq, and Cyrotix with either command set. The new set frames "*key=value#" (a set) and
-    /// "*key=?#" (a query) and answers "*key=VALUE#", the key as sent; the old set takes
-    /// "key=value!" and "key=?!" and answers "key=value!". A key never set answers "Block item".
+    /// "*key=?#" (a query) and answers "*key=value#", the key as sent and the value as set (a Benq
+    /// answers the value in upper case); the old set takes "key=value!" and "key=?!" and answers
+    /// "key=value!". A key never set answers "Block item".
     /// </summary>
     public class KeyValueProjector : TextDevice
     {
         private readonly Dictionary<string, string> _state = new Dictionary<string, string> { { "POW", "OFF" } };
 
-        public KeyValueProjector() : base("#!")
+        private readonly bool _upperCase;
+
+        public KeyValueProjector(bool upperCase) : base("#!")
         {
+            _upperCase = upperCase;
         }
 
         protected override string Answer(string request, char end)
@@ -30,7 +34,7 @@ namespace Devices
                 if (parts[1] != "?")
                     _state[key] = parts[1];
                 reply = _state.TryGetValue(key, out string value)
-                    ? parts[0] + "=" + (end == '#' ? value.ToUpperInvariant() : value)
+                    ? parts[0] + "=" + (end == '#' && _upperCase ? value.ToUpperInvariant() : value)
                     : "Block item";
             }
             return end == '#' ? "*" + reply + "#\r\n" : reply + "!\r\n";

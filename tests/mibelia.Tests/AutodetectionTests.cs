@@ -42,5 +42,22 @@ namespace mibelia.Tests
                 Assert.Equal("1COM84:80 \n\r", Bench.AskLine(48000, "\u003c"));
             }
         }
+
+        [Fact]
+        public void WithTheWallOffABoardPluggedInLaterAnswers()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Bench.Settings();
+                config.CommunicationMethod = -1;
+                config.AVRCommunicationMethod = 2;
+                config.LocalArduinoPort = 48010;
+                bench.Start(config);
+
+                bench.Pty(85, "avr", "id=9");
+                Bench.WaitFor(() => bench.Logger.LogText.Contains("\t + COM85"));
+                Assert.Equal("9\n\r", Bench.AskLine(48010, "get ID\r\n"));
+            }
+        }
     }
 }

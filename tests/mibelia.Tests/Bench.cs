@@ -133,11 +133,12 @@ namespace mibelia.Tests
         }
 
         /// <summary>
-        /// A text reply of the Sanyo and AVR servers, which end their answers with LF CR.
+        /// A text reply of the Sanyo and AVR servers, which end their answers with LF CR. Each
+        /// character of the request is sent as one byte (Latin-1).
         /// </summary>
         public static string AskLine(int port, string request)
         {
-            byte[] reply = Ask(port, Encoding.ASCII.GetBytes(request), r => r.Count >= 2 && r[r.Count - 2] == 10 && r[r.Count - 1] == 13);
+            byte[] reply = Ask(port, Encoding.GetEncoding(28591).GetBytes(request), r => r.Count >= 2 && r[r.Count - 2] == 10 && r[r.Count - 1] == 13);
             return Encoding.ASCII.GetString(reply);
         }
 

@@ -56,6 +56,27 @@ namespace mibelia.Tests
 
                 Bench.Tell(47510, new byte[] { 0 }, () => left.ReceivedSoFar().Contains("pow=on") && right.ReceivedSoFar().Contains("pow=on"));
                 Bench.Tell(47510, Encoding.ASCII.GetBytes("lampm=eco"), () => left.ReceivedSoFar().Contains("lampm=?") && right.ReceivedSoFar().Contains("lampm=?"));
+                // The view-mode query's reference projector is one of the wall's serial ports.
+                Assert.Equal(0, Bench.AskByte(47510, 200));
+                Assert.Equal(0, Bench.AskByte(47510, 100));
+            }
+        }
+
+        [Fact]
+        public void AProjectorThatCannotBeReachedLeavesTheOthersServed()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Benq(CyrotixCommunication.IP, 47520);
+                config.BeamerTCPPort = 47521;
+                // Nothing listens on 127.0.0.2 (the stand-ins listen on 127.0.0.1).
+                config.BeamerIPs = new List<string> { "127.0.0.2", "127.0.0.1" };
+                Device projector = bench.Tcp(47521, "benq");
+                bench.Start(config);
+
+                Assert.Equal(0, Bench.AskByte(47520, 200));
+                Assert.Contains("appmod=bright", projector.ReceivedSoFar());
+                Assert.Contains("Failed to connect to 127.0.0.2", bench.Logger.LogText);
             }
         }
     }

@@ -24,13 +24,16 @@ namespace mibelia.Tests
             {
                 MIBELIAConfiguration config = Sanyo(1, 47600);
                 config.BeamerTCPPort = 47601;
+                config.CmdsMONODYNAMIC = new List<string> { "CR0" };
                 Device projector = bench.Tcp(47601, "sanyo");
                 bench.Start(config);
 
                 Assert.Equal("1127.0.0.1:00 \n\r", Bench.AskLine(47600, "\u0000"));
                 Assert.Equal("1127.0.0.1:00 \n\r", Bench.AskLine(47600, "\u003c"));
+                // Bytes of 128 and more (here 200, mono dynamic) keep their value.
+                Assert.Equal("1127.0.0.1:00 \n\r", Bench.AskLine(47600, "\u00c8"));
                 Assert.Equal("1127.0.0.1:80 \n\r", Bench.AskLine(47600, "\u0001"));
-                Assert.Equal(new[] { "C00", "CR0", "C01" }, projector.ReceivedSoFar());
+                Assert.Equal(new[] { "C00", "CR0", "CR0", "C01" }, projector.ReceivedSoFar());
             }
         }
 

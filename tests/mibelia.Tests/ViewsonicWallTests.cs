@@ -59,7 +59,7 @@ namespace mibelia.Tests
         }
 
         [Fact]
-        public void ByteCommandsReachTheProjectorsOnSerialLines()
+        public void TheSerialWallFindsItsProjectorsCommandsThemAllAndAnswersTheirViewMode()
         {
             using (Bench bench = new Bench())
             {
@@ -68,15 +68,31 @@ namespace mibelia.Tests
                 MIBELIAConfiguration config = Bench.Settings();
                 config.CommunicationMethod = 6;
                 config.LocalPort = 47420;
-                config.DynamicBeamerSerialPorts = new System.Collections.Generic.List<string> { "COM21", "COM22" };
-                // The serial wall's ports come from the autodetection, which the Viewsonic probe
-                // cannot pass (see the README): the controller is made as Program makes it.
-                MIBELIAToViewsonic wall = new MIBELIAToViewsonic(config, bench.Logger);
-                Assert.True(wall.StartTCPServer());
+                Program program = bench.Start(config);
+                Assert.Equal(new[] { "COM21", "COM22" }, program.Config.DynamicBeamerSerialPorts);
 
-                Bench.Tell(47420, new byte[] { 0 }, () => left.ReceivedSoFar().Contains(PowerRead) && right.ReceivedSoFar().Contains(PowerRead));
-                Bench.WaitFor(() => bench.Logger.LogText.Contains("COM21: PWR_ON") && bench.Logger.LogText.Contains("COM22: PWR_ON"));
-                Assert.Equal(2, bench.Logger.LogText.Split('\n').Count(l => l.Contains(": PWR_ON") && l.Contains("(ON)")));
+                Bench.Tell(47420, new byte[] { 0 }, () => left.ReceivedSoFar().Count(f => f == PowerRead) == 2 && right.ReceivedSoFar().Count(f => f == PowerRead) == 2);
+                Bench.WaitFor(() => bench.Logger.LogText.Split('\n').Count(l => l.Contains(": PWR_ON") && l.Contains("(ON)")) == 2);
+                Assert.Equal(0, Bench.AskByte(47420, 200));
+                Assert.Equal(0, Bench.AskByte(47420, 100));
+            }
+        }
+
+        [Fact]
+        public void AProjectorThatCannotBeReachedLeavesTheOthersServed()
+        {
+            using (Bench bench = new Bench())
+            {
+                MIBELIAConfiguration config = Bench.Settings();
+                config.LocalPort = 47430;
+                config.BeamerTCPPort = 47431;
+                // Nothing listens on 127.0.0.2 (the stand-ins listen on 127.0.0.1).
+                config.BeamerIPs = new System.Collections.Generic.List<string> { "127.0.0.2", "127.0.0.1" };
+                Device projector = bench.Tcp(47431, "viewsonic");
+                bench.Start(config);
+
+                Assert.Equal(0, Bench.AskByte(47430, 200));
+                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 4);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Input;
 
 namespace mibelia.ViewModels
@@ -7,6 +8,7 @@ namespace mibelia.ViewModels
     {
         private readonly Action<T> _execute;
         private readonly Func<T, bool> _canExecute;
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
 
         public event EventHandler CanExecuteChanged;
 
@@ -26,9 +28,15 @@ namespace mibelia.ViewModels
             _execute((T)parameter);
         }
 
+        /// <summary>
+        /// Raises CanExecuteChanged on the thread that created the command, whichever thread calls.
+        /// </summary>
         public void RaiseCanExecuteChanged()
         {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            if (_context == null || _context == SynchronizationContext.Current)
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            else
+                _context.Post(_ => CanExecuteChanged?.Invoke(this, EventArgs.Empty), null);
         }
     }
 }

@@ -1,7 +1,10 @@
+using System;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Snakes.ImageHandling;
 
 namespace mibelia.ViewModels
@@ -13,6 +16,7 @@ namespace mibelia.ViewModels
     public class SnakeViewModel : MIBELIAViewModelBase
     {
         private string _snakeImagePath = string.Empty;
+        private BitmapImage _image;
         private PointCollection _snakePoints = new PointCollection();
         private bool _buttonEnabled;
 
@@ -40,7 +44,32 @@ namespace mibelia.ViewModels
             {
                 _snakeImagePath = value;
                 OnPropertyChanged(new PropertyChangedEventArgs("SnakeImagePath"));
+                Image = File.Exists(value) ? LoadImage(value) : null;
             }
+        }
+
+        /// <summary>
+        /// The image at SnakeImagePath, fully loaded and frozen so that any thread may hand it over.
+        /// </summary>
+        public BitmapImage Image
+        {
+            get { return _image; }
+            private set
+            {
+                _image = value;
+                OnPropertyChanged(new PropertyChangedEventArgs("Image"));
+            }
+        }
+
+        private static BitmapImage LoadImage(string path)
+        {
+            BitmapImage image = new BitmapImage();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.UriSource = new Uri(Path.GetFullPath(path));
+            image.EndInit();
+            image.Freeze();
+            return image;
         }
 
         public PointCollection SnakePoints
