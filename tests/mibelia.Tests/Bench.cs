@@ -42,13 +42,15 @@ namespace mibelia.Tests
 
         /// <summary>
         /// The shipped settings: a Viewsonic wall serving localPort, its projector stand-in on
-        /// localPort + 1.
+        /// localPort + 1 at 127.0.0.1; beamerIPs, where given, replace the shipped addresses.
         /// </summary>
-        public Device StartShippedWall(int localPort)
+        public Device StartShippedWall(int localPort, params string[] beamerIPs)
         {
             MIBELIAConfiguration config = Settings();
             config.LocalPort = localPort;
             config.BeamerTCPPort = localPort + 1;
+            if (beamerIPs.Length > 0)
+                config.BeamerIPs = beamerIPs.ToList();
             Device projector = Tcp(localPort + 1, "viewsonic");
             Start(config);
             return projector;

@@ -83,13 +83,8 @@ namespace mibelia.Tests
         {
             using (Bench bench = new Bench())
             {
-                MIBELIAConfiguration config = Bench.Settings();
-                config.LocalPort = 47430;
-                config.BeamerTCPPort = 47431;
                 // Nothing listens on 127.0.0.2 (the stand-ins listen on 127.0.0.1).
-                config.BeamerIPs = new System.Collections.Generic.List<string> { "127.0.0.2", "127.0.0.1" };
-                Device projector = bench.Tcp(47431, "viewsonic");
-                bench.Start(config);
+                Device projector = bench.StartShippedWall(47430, "127.0.0.2", "127.0.0.1");
 
                 Assert.Equal(0, Bench.AskByte(47430, 200));
                 Bench.WaitFor(() => projector.ReceivedSoFar().Count == 4);
