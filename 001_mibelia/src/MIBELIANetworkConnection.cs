@@ -70,9 +70,10 @@ namespace mibelia
                     // Disables Nagle so small messages are sent at once.
                     _client.NoDelay = true;
                     IAsyncResult r = _client.BeginConnect(_ip, _port, _connectCallback, _client);
-                    // The wait's result is ignored; EndConnect below then blocks until the attempt
-                    // finishes or throws, and any throw leaves _isConnected false.
-                    r.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(connectTimeout));
+                    // An attempt that has not finished within connectTimeout seconds fails; any throw
+                    // closes the client and leaves _isConnected false.
+                    if (!r.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(connectTimeout)))
+                        throw new TimeoutException();
                     _client.EndConnect(r);
                     _stream = _client.GetStream();
                     _stream.ReadTimeout = _readTimeOut;
@@ -80,6 +81,7 @@ namespace mibelia
                 }
                 catch (Exception)
                 {
+                    _client.Close();
                 }
             }
         }
@@ -176,6 +178,8 @@ namespace mibelia
                         do
                         {
                             numberOfBytesRead = _stream.Read(buffer, 0, buffer.Length);
+                            // No byte read: the peer has closed the connection.
+                            if (numberOfBytesRead == 0) { Disconnect(); break; }
                             // Bytes are decoded as ASCII per chunk, so non-ASCII bytes do not
                             // survive as sent.
                             myCompleteMessage.AppendFormat("{0}", Encoding.ASCII.GetString(buffer, 0, numberOfBytesRead));
@@ -209,6 +213,7 @@ namespace mibelia
                         do
                         {
                             numberOfBytesRead = _stream.Read(buffer, 0, buffer.Length);
+                            if (numberOfBytesRead == 0) { Disconnect(); break; }
                             // Each chunk grows the result by copying everything so far, e.g. 1024
                             // bytes then 1500 bytes read gives a 2524-byte array built from two
                             // copies.

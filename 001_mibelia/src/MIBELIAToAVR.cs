@@ -19,7 +19,7 @@ namespace mibelia
         private List<string> _currentAVRPorts;
         private int _portSpeed;
         private int _timeout;
-        private List<MIBELIAComConnection> _connections;
+        private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
         private bool _syncOnBarriers = false;
         private static Barrier _barrierStart;
         private static Barrier _barrierEnd;
@@ -93,8 +93,8 @@ namespace mibelia
                                     {
                                         string answ = a.Item2;
                                         extlogger.Info(answ);
-                                        char[] chars = answ.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(chars), 0, chars.Length);
+                                        byte[] bytes = Encoding.UTF8.GetBytes(answ);
+                                        conn.Write(bytes, 0, bytes.Length);
                                     }
                                     extlogger.Info(string.Format("\n"));
                                     conn.WriteByte((byte)10);
@@ -105,8 +105,8 @@ namespace mibelia
                                     extlogger.Error(string.Format("TCP server is unable to write to stream {0}:{1} --> {2}\n", conn._server.LocalIPAddress, conn._server.LocalPort, ex.Message));
                                 }
                             }
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                     {
@@ -322,8 +322,7 @@ namespace mibelia
 
                 if (!cmd.HasExited)
                     cmd.Kill();
-                else
-                    cmd.Close();        // cleanup resources
+                cmd.Close();        // cleanup resources
             }
         }
 

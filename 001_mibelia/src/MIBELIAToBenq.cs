@@ -16,7 +16,7 @@ namespace mibelia
     {
         private List<string> _currentBeamerSerialPorts;
         private List<MIBELIABenqConnection> _connections
-          ;
+          = new List<MIBELIABenqConnection>();
         private bool _syncOnBarriers;
         private static readonly object _locker = new object();
 
@@ -83,7 +83,7 @@ namespace mibelia
                         logger.Info("Initializing the communication to VRWall projectors ...\n");
 
                         _currentBeamerSerialPorts = new List<string>(mibeliaConfig.DynamicBeamerSerialPorts);
-                        logger.Info(string.Format("\tCyrotixCommunication Method = 1 --> using autodetected projector port(s): ", _currentBeamerSerialPorts));
+                        logger.Info("\tCommunicationMethod = 3 --> using autodetected projector port(s): ", _currentBeamerSerialPorts);
                         setupConnections();
                         logger.Info("Initializing the communication to VRWall projectors is complete.\n");
 
@@ -221,7 +221,7 @@ namespace mibelia
 
 
             if (!conn.IsConnected())
-                conn.Open();
+                try { conn.Open(); } catch (Exception ex) { logger.Error($"Cannot open {conn.port}: ", ex.Message + "\n"); }
 
             if (!conn.IsConnected())
             {
@@ -324,9 +324,12 @@ namespace mibelia
                                                 }
                                             }
                                         }
-                                        catch
+                                        catch (Exception ex)
                                         {
-
+                                            // A command or read-back without '=' cannot be verified: a mismatch.
+                                            info += $" ~ ({ex.Message})";
+                                            isEqual = false;
+                                            numRepetitions++;
                                         }
 
                                     }
@@ -803,7 +806,7 @@ namespace mibelia
                                     case 254:
                                         break;
                                     default:
-                                        logger.Info(string.Format("Received an invalid _receivedStr: {0}\n", _receivedStr));
+                                        logger.Info(string.Format("Received an invalid _receivedStr: {0}\n", buf[0]));
                                         return;
                                 }
 

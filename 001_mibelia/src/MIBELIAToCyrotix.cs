@@ -25,7 +25,7 @@ public partial class MIBELIAToCyrotix
     private int _portSpeed;
     private int _timeout;
     private static readonly object _locker = new object();
-    private List<MIBELIAComConnection> _connections;
+    private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
     private static Barrier _barrierStart;
     private static Barrier _barrierEnd;
 
@@ -161,7 +161,7 @@ public partial class MIBELIAToCyrotix
             {
                 logger.Info($"\t + {port}\n"); 
                 _currentBeamerSerialPorts.Add(port);
-                MIBELIAComConnection newconn = new MIBELIAComConnection(port, _portSpeed, _timeout, Parity.None, 8, StopBits.One);
+                MIBELIAComConnection newconn = new MIBELIAComConnection(port, _portSpeed, _timeout, _mibeliaConfig.SerialParity, _mibeliaConfig.SerialDataBits, _mibeliaConfig.SerialStopBits);
                 newconn.Open();
                 _connections.Add(newconn);
             }
@@ -233,7 +233,7 @@ public partial class MIBELIAToCyrotix
                 }
             }
         }
-        catch (Exception) {}
+        catch (Exception e) { logger.Error($"{conn.port}: Exception: {e.Message}\n"); }
     }
 
     private void processSingleCommandSingleConnection(MIBELIAComConnection conn, string command)
@@ -278,7 +278,7 @@ public partial class MIBELIAToCyrotix
                 answer += conn.ReadExisting();
             }
 
-            if (String.IsNullOrEmpty(answer))
+            if (String.IsNullOrEmpty(TrimAnswer(answer)))
                 answer = "ERR";
             else
                 answer = TrimAnswer(answer);
@@ -321,7 +321,7 @@ public partial class MIBELIAToCyrotix
             while (!proc.WaitForExit(1000) && i < 30)
                 i++;
             if (!proc.HasExited) proc.Kill();
-            else proc.Close();
+            proc.Close();
         }
     }
     

@@ -16,7 +16,7 @@ namespace mibelia
         private static readonly object _locker = new object();
         private static List<Thread> threadList = new List<Thread>();
         private List<string> _currentBeamerSerialPorts;
-        private List<MIBELIASanyoConnection> _connections;
+        private List<MIBELIASanyoConnection> _connections = new List<MIBELIASanyoConnection>();
         private bool _syncOnBarriers;
         private static Barrier _barrierStart;
         private static Barrier _barrierEnd;
@@ -98,8 +98,8 @@ namespace mibelia
                                     logger.Error(string.Format("TCP server is unable to write to stream {0}:{1} --> {2}\n", conn._server.LocalIPAddress, conn._server.LocalPort, ex.Message));
                                 }
                             }
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                     {
@@ -139,7 +139,7 @@ namespace mibelia
                 case 0:
                     logger.Info("Initializing the communication to VRWall projectors ...\n");
                     _currentBeamerSerialPorts = new List<string>(mibeliaConfig.DynamicBeamerSerialPorts);
-                    logger.Info(string.Format("\tCyrotixCommunication Method = 1 --> using autodetected projector port(s): ", _currentBeamerSerialPorts));
+                    logger.Info("\tCommunicationMethod = 0 --> using autodetected projector port(s): ", _currentBeamerSerialPorts);
                     setupConnections();
                     logger.Info("Initializing the communication to VRWall projectors is complete.\n");
                     _syncOnBarriers = true;
@@ -282,7 +282,7 @@ namespace mibelia
                     }
                 }
             }
-            catch (Exception ) { };
+            catch (Exception ex) { logger.Error(string.Format("{0}: Exception: {1}\n", conn.port, ex.Message)); };
         }
 
         private void processSingleCommandSingleConnection(MIBELIASanyoConnection conn, string command)
@@ -295,8 +295,6 @@ namespace mibelia
                 if (conn == null || string.IsNullOrEmpty(command))
                     return;
 
-            conn.Open();
-
             try
                 {
                     dbg = string.Format("\t{0}: {1} -->  ", conn.port, command);
@@ -304,6 +302,8 @@ namespace mibelia
                     // synchronize here to start the different threads at the (almost) same time
                     if (_syncOnBarriers)
                         _barrierStart.SignalAndWait();
+
+                    conn.Open();
 
                     // Sanyo projector needs a return after a command
                     if (!command.EndsWith("\r\n"))
@@ -355,8 +355,7 @@ namespace mibelia
 
                 if (!cmd.HasExited)
                     cmd.Kill();
-                else
-                    cmd.Close();        // cleanup resources
+                cmd.Close();        // cleanup resources
             }
         }
 
@@ -366,7 +365,8 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                command = TrimNewLine(command);
+                if (command?.Length > 1)
+                    command = TrimNewLine(command);
 
                 if (string.IsNullOrEmpty(command))
                     return;

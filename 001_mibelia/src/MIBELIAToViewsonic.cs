@@ -12,7 +12,7 @@ namespace mibelia
     public class MIBELIAToViewsonic
     {
         private List<string> _currentBeamerSerialPorts;
-        private List<MIBELIAViewsonicConnection> _connections;
+        private List<MIBELIAViewsonicConnection> _connections = new List<MIBELIAViewsonicConnection>();
         private bool _syncOnBarriers;
         private static Barrier _barrierStart;
         private static Barrier _barrierEnd;
@@ -236,7 +236,7 @@ namespace mibelia
                                     case 0xfe:
                                         break;
                                     default:
-                                        logger.Info($"Received an invalid _receivedStr: {_receivedStr}\n");
+                                        logger.Info($"Received an invalid _receivedStr: {buffer[0]}\n");
                                         return;
                                 }
                             }
@@ -268,7 +268,7 @@ namespace mibelia
                                     processFunc("CMODE?");
                                     answers = getAnswersFunc();
                                     var tMode = answers.Find(s => s.Item1.Equals(refPort) &&
-                                        (s.Item2.Contains("USR1") || s.Item2.Contains("MOV") || s.Item2.Contains("BRGT") ||
+                                        (s.Item2.Contains("USR1") || s.Item2.Contains("MOV") || s.Item2.Contains("BRGT") || s.Item2.Contains("STD") ||
                                          s.Item2.Contains("PHOTO") || s.Item2.Contains("N/A")));
                                     var isModeValid = isGood(answers, tMode);
 
@@ -370,8 +370,8 @@ namespace mibelia
 
                     logger.Info("Initializing the communication to VRWall projectors ...\n");
                     _currentBeamerSerialPorts = new List<string>(mibeliaConfig.DynamicBeamerSerialPorts);
-                    logger.Info(string.Format("\tCyrotixCommunication Method = 1 --> using autodetected projector port(s): ",
-                        _currentBeamerSerialPorts));
+                    logger.Info("\tCommunicationMethod = 6 --> using autodetected projector port(s): ",
+                        _currentBeamerSerialPorts);
                     setupConnections();
                     logger.Info("Initializing the communication to VRWall projectors is complete.\n");
                     _syncOnBarriers = true;
@@ -591,7 +591,7 @@ namespace mibelia
             {
                 var bytes = new byte[2];
                 bytes[0] = response[7];
-                bytes[1] = response[6];
+                bytes[1] = response[8];
                 answerString = BitConverter.ToInt16(bytes, 0).ToString();
             }
 
@@ -633,7 +633,7 @@ namespace mibelia
 
             //make the connection if not already opened
             if (!conn.IsConnected())
-                conn.Open();
+                try { conn.Open(); } catch (Exception e) { logger.Error($"Cannot open {conn.port}: ", e.Message + "\n"); }
 
             if (!conn.IsConnected())
             {
@@ -1082,8 +1082,7 @@ namespace mibelia
 
                 if (!proc.HasExited)
                     proc.Kill();
-                else
-                    proc.Close();
+                proc.Close();
             }
         }
 
@@ -1148,7 +1147,7 @@ namespace mibelia
 
         private int do3DSync(ObservableCollection<bool> selectedConnections)
         {
-            var tcpClient = new TcpClient();
+            using var tcpClient = new TcpClient();
             tcpClient.Connect(_mibeliaConfig.StereoControllerIP, _mibeliaConfig.StereoControllerPort);
             var stream = tcpClient.GetStream();
 

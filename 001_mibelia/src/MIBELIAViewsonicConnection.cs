@@ -332,11 +332,7 @@ namespace mibelia
                             result = reply.ToArray();
                             break;
                         case (int)MIBELIAConnectionType.ConnectionViaNetwork:
-                            // Integer division truncates the timeout to whole seconds before the
-                            // deadline is built: 3000 ms waits 3 s, 2500 ms waits 2 s, and any
-                            // value under 1000 gives a zero-length wait, so only data already
-                            // buffered is read.
-                            DateTime deadline = DateTime.Now.AddSeconds(_readTimeout / 1000);
+                            DateTime deadline = DateTime.Now.AddMilliseconds(_readTimeout);
                             // Busy-waits while holding _locker, so Write, Open and Close from
                             // other threads block until data arrives or the deadline passes.
                             while (DateTime.Now < deadline && !_netConnection.DataAvailable()) { }
@@ -352,9 +348,10 @@ namespace mibelia
                 }
                 catch (Exception e)
                 {
-                    // Any failure while reading is reported to the caller only as an empty array;
-                    // nothing is logged.
+                    // A failed read is logged and closes the link, so the next Open connects again.
+                    logger.Error(String.Format("Error reading from {0}: ", port), e.Message + "\n");
                     result = new byte[] { };
+                    Close();
                 }
                 finally { }
             }

@@ -24,6 +24,7 @@ namespace mibelia
                     "SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 OR EventType = 3"));
 
         private List<string> _serialPorts = new List<string>();
+        private readonly object _locker = new object();
 
         public SerialPortManager()
         {
@@ -35,6 +36,8 @@ namespace mibelia
         public void Dispose()
         {
             _deviceWatcher.Stop();
+            _deviceWatcher.EventArrived -= _deviceWatcher_EventArrived;
+            _deviceWatcher.Dispose();
         }
 
         /// <summary>
@@ -66,7 +69,7 @@ namespace mibelia
 
         /// <summary>
         /// Any device being added or removed causes a full rescan, not only serial ones. Unchanged
-        /// results are filtered out in DiscoverSerialDevices.
+        /// results are filtered out in DiscoverSerialDevices, which runs one call at a time.
         /// </summary>
         private void _deviceWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
@@ -105,6 +108,7 @@ namespace mibelia
         {
             List<string> discoveredPorts = new List<string>();
             discoveredPorts.Clear();
+            lock (_locker)
             try
             {
                 ConnectionOptions options = PrepareOptions();
@@ -116,9 +120,11 @@ namespace mibelia
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(managementScope, objectQuery);
 
                 using (searcher)
+                using (ManagementObjectCollection items = searcher.Get())
                 {
                     string caption = null;
-                    foreach (ManagementObject item in searcher.Get())
+                    foreach (ManagementObject item in items)
+                    using (item)
                     {
                         if (item != null)
                         {
@@ -148,10 +154,8 @@ namespace mibelia
                 {
                     // This is a culture-aware string sort, so "COM10" sorts before "COM3".
                     discoveredPorts.Sort();
-                    // This clears the previous list object, so a caller still holding the old
-                    // reference from SerialPorts sees it emptied.
-                    _serialPorts.Clear();
-                    _serialPorts = discoveredPorts;
+                    // The list is replaced, not emptied, so a caller holding the old one keeps it.
+                    SerialPorts = discoveredPorts;
                     OnChanged(EventArgs.Empty);
                 }
             }

@@ -188,7 +188,7 @@ public partial class MIBELIAToCyrotix
                                         break;
                                     default:
                                         // passed "read data" has length 1, but its code is unknown
-                                        logger.Info($"Received an invalid _receivedStr: {_receivedStr}\n");
+                                        logger.Info($"Received an invalid _receivedStr: {bytes[0]}\n");
                                         return;
                                 }
                             }

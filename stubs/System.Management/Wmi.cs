@@ -50,7 +50,7 @@ namespace System.Management
         public WqlEventQuery(string queryString) : base(queryString) { }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
         public object this[string propertyName]
@@ -58,10 +58,13 @@ namespace System.Management
             get { return _properties.TryGetValue(propertyName, out object value) ? value : null; }
             set { _properties[propertyName] = value; }
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable
@@ -127,6 +130,11 @@ namespace System.Management
         public void Stop()
         {
             _running = false;
+        }
+
+        public void Dispose()
+        {
+            Stop();
         }
     }
 }

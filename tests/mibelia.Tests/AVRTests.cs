@@ -31,6 +31,9 @@ namespace mibelia.Tests
                 Assert.Equal("offoff\n\r", Bench.AskLine(47800, "\n"));
                 ids = Bench.AskLine(47800, "\u0000");
                 Assert.True(ids == "34\n\r" || ids == "43\n\r", ids);
+                // A command may come in parts, up to its line end.
+                ids = Bench.AskLine(47800, "get ", "ID\r\n");
+                Assert.True(ids == "34\n\r" || ids == "43\n\r", ids);
             }
         }
 

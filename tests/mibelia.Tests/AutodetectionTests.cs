@@ -44,6 +44,26 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void APortListOnceTakenStaysAsItWasAndEachChangeIsAnnounced()
+        {
+            using (Bench bench = new Bench())
+            using (SerialPortManager manager = new SerialPortManager())
+            {
+                List<string> changes = new List<string>();
+                manager.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
+                bench.Pty(86, null);
+                manager.DiscoverSerialDevices();
+                List<string> taken = manager.SerialPorts;
+
+                bench.Pty(87, null);
+                manager.DiscoverSerialDevices();
+                Assert.Equal(new[] { "COM86" }, taken);
+                Assert.Equal(new[] { "COM86", "COM87" }, manager.SerialPorts);
+                Assert.Equal(new[] { "SerialPorts", "SerialPorts" }, changes);
+            }
+        }
+
+        [Fact]
         public void WithTheWallOffABoardPluggedInLaterAnswers()
         {
             using (Bench bench = new Bench())

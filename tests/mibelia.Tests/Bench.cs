@@ -105,15 +105,21 @@ namespace mibelia.Tests
         }
 
         /// <summary>
-        /// Sends request to 127.0.0.1:port and reads until complete says the reply is whole.
+        /// Sends request to 127.0.0.1:port, each part a while after the one before, and reads
+        /// until complete says the reply is whole.
         /// </summary>
-        public static byte[] Ask(int port, byte[] request, Func<List<byte>, bool> complete)
+        public static byte[] Ask(int port, byte[][] request, Func<List<byte>, bool> complete)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", port))
             {
                 client.ReceiveTimeout = 60000;
                 NetworkStream stream = client.GetStream();
-                stream.Write(request, 0, request.Length);
+                foreach (byte[] part in request)
+                {
+                    if (part != request[0])
+                        Thread.Sleep(300);
+                    stream.Write(part, 0, part.Length);
+                }
                 List<byte> reply = new List<byte>();
                 byte[] buffer = new byte[1024];
                 while (!complete(reply))
@@ -129,7 +135,7 @@ namespace mibelia.Tests
 
         public static byte AskByte(int port, byte request)
         {
-            byte[] reply = Ask(port, new[] { request }, r => r.Count >= 1);
+            byte[] reply = Ask(port, new[] { new[] { request } }, r => r.Count >= 1);
             Assert.Single(reply);
             return reply[0];
         }
@@ -138,9 +144,10 @@ namespace mibelia.Tests
         /// A text reply of the Sanyo and AVR servers, which end their answers with LF CR. Each
         /// character of the request is sent as one byte (Latin-1).
         /// </summary>
-        public static string AskLine(int port, string request)
+        public static string AskLine(int port, params string[] request)
         {
-            byte[] reply = Ask(port, Encoding.GetEncoding(28591).GetBytes(request), r => r.Count >= 2 && r[r.Count - 2] == 10 && r[r.Count - 1] == 13);
+            byte[][] parts = request.Select(Encoding.GetEncoding(28591).GetBytes).ToArray();
+            byte[] reply = Ask(port, parts, r => r.Count >= 2 && r[r.Count - 2] == 10 && r[r.Count - 1] == 13);
             return Encoding.ASCII.GetString(reply);
         }
 

@@ -53,6 +53,7 @@ namespace mibelia.Tests
                 Device right = bench.Pty(32, "benq");
                 Program program = bench.Start(Benq(CyrotixCommunication.BINDING, 47510));
                 Assert.Equal(new[] { "COM31", "COM32" }, program.Config.DynamicBeamerSerialPorts);
+                Assert.Contains("CommunicationMethod = 3 --> using autodetected projector port(s): COM31, COM32", bench.Logger.LogText);
 
                 Bench.Tell(47510, new byte[] { 0 }, () => left.ReceivedSoFar().Contains("pow=on") && right.ReceivedSoFar().Contains("pow=on"));
                 Bench.Tell(47510, Encoding.ASCII.GetBytes("lampm=eco"), () => left.ReceivedSoFar().Contains("lampm=?") && right.ReceivedSoFar().Contains("lampm=?"));

@@ -103,6 +103,10 @@ namespace mibelia.Tests
             BinaryBitmap dilated = Draw(10, 7, "..........", "..........", "..........", "....#.....");
             dilated.Dilate_Ones();
             Assert.Equal("..........|..........|...###....|...###....|...###....|..........|..........", Read(dilated));
+            // A row of whole bytes and a rest: its first column is no centre, as in any row.
+            BinaryBitmap edge = Draw(20, 7, "", "", "", "#....#");
+            edge.Dilate_Ones();
+            Assert.Equal("....................|....................|....###.............|....###.............|....###.............|....................|....................", Read(edge));
 
             // Closing fills a one-pixel hole; opening removes a one-pixel speck and keeps the square.
             BinaryBitmap holed = Draw(10, 7, "..........", ".#####....", ".#####....", ".##.##....", ".#####....", ".#####....");

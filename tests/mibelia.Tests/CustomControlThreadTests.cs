@@ -22,6 +22,41 @@ namespace mibelia.Tests
             }
         }
 
+        private class SlowThread : CustomControlThread
+        {
+            public SlowThread() : base("slow") { }
+
+            protected override void Execute()
+            {
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void DisposedOnTheFormsThreadDuringARunItEndsTheRunAndReturns()
+        {
+            List<string> events = new List<string>();
+            Thread ui = new Thread(() =>
+            {
+                Form form = new Form();
+                SlowThread slow = new SlowThread { RunMode = CustomControlThread.RunModeType.Continously };
+                form.Controls.Add(slow);
+                slow.ExecutionStopped += (s, e) => events.Add("stopped");
+                slow.ExecutionStarted += (s, e) => form.BeginInvoke((Action)(() =>
+                {
+                    slow.Dispose();
+                    events.Add("disposed");
+                    form.Close();
+                }));
+                form.Shown += (s, e) => slow.StartExecution();
+                Application.Run(form);
+            }) { IsBackground = true };
+            ui.Start();
+            Assert.True(ui.Join(30000));
+
+            Assert.Equal(new[] { "stopped", "disposed" }, events);
+        }
+
         [Fact]
         public void RunsOnItsWorkerUntilStoppedAndNotifiesOnTheFormsThread()
         {

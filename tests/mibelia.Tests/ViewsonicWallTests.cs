@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Devices;
@@ -27,11 +28,11 @@ namespace mibelia.Tests
                 // The view-mode query reads CTEMP, BCOLR, 3D and CMODE: 3D FS is stereo (0).
                 Assert.Equal(0, Bench.AskByte(47400, 100));
                 Assert.Equal(10, projector.ReceivedSoFar().Count);
-                // Mono dynamic sets CMODE STD, which the query does not accept as a view mode: it
-                // sends the default mode (4 frames) and answers 2.
+                // Mono dynamic sets 3D OFF and CMODE STD, which the query answers with 5 and
+                // leaves as it is.
                 Assert.Equal(3, Bench.AskByte(47400, 203));
-                Assert.Equal(2, Bench.AskByte(47400, 100));
-                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 22);
+                Assert.Equal(5, Bench.AskByte(47400, 100));
+                Assert.Equal(18, projector.ReceivedSoFar().Count);
             }
         }
 
@@ -46,7 +47,7 @@ namespace mibelia.Tests
                 {
                     var stream = client.GetStream();
                     stream.Write(new byte[] { 3 }, 0, 1);
-                    Bench.WaitFor(() => bench.Logger.LogText.Contains("Received an invalid _receivedStr"));
+                    Bench.WaitFor(() => bench.Logger.LogText.Contains("Received an invalid _receivedStr: 3"));
                     byte[] unknown = Encoding.ASCII.GetBytes("NO_SUCH_CMD");
                     stream.Write(unknown, 0, unknown.Length);
                     Bench.WaitFor(() => bench.Logger.LogText.Contains("Received command: NO_SUCH_CMD"));
@@ -75,6 +76,26 @@ namespace mibelia.Tests
                 Bench.WaitFor(() => bench.Logger.LogText.Split('\n').Count(l => l.Contains(": PWR_ON") && l.Contains("(ON)")) == 2);
                 Assert.Equal(0, Bench.AskByte(47420, 200));
                 Assert.Equal(0, Bench.AskByte(47420, 100));
+            }
+        }
+
+        [Fact]
+        public void ASerialPortThatCannotBeOpenedLeavesTheOthersServed()
+        {
+            using (Bench bench = new Bench())
+            {
+                Device projector = bench.Pty(25, "viewsonic");
+                MIBELIAConfiguration config = Bench.Settings();
+                config.CommunicationMethod = 6;
+                config.LocalPort = 47440;
+                // The ports as the autodetection found them, before COM24 was unplugged.
+                config.DynamicBeamerSerialPorts = new List<string> { "COM24", "COM25" };
+                MIBELIAToViewsonic wall = new MIBELIAToViewsonic(config, bench.Logger);
+                Assert.True(wall.StartTCPServer());
+
+                Assert.Equal(0, Bench.AskByte(47440, 200));
+                Bench.WaitFor(() => projector.ReceivedSoFar().Count == 4);
+                Assert.Contains("Cannot open COM24", bench.Logger.LogText);
             }
         }
 

@@ -100,8 +100,8 @@ namespace mibelia.ViewModels
         /// <summary>
         /// Assigning the link rebuilds the selection state. All six slots are reset to hidden and
         /// unselected. Then each real connection is selected, and the per-projector selectors
-        /// appear only when there are two or more connections. With one connection, for example,
-        /// slot 0 is selected but nothing is shown. Assigning null leaves every slot cleared and
+        /// and the ALL toggle appear only when there are two or more connections. With one
+        /// connection, for example, slot 0 is selected but nothing is shown. Assigning null leaves every slot cleared and
         /// buttons disabled.
         /// </summary>
         public MIBELIAToViewsonic MibeliaToViewsonic
@@ -114,6 +114,7 @@ namespace mibelia.ViewModels
                     _mibeliaToViewsonic = value;
 
                     ButtonEnabled = false;
+                    AllSelectionsVisibility = Visibility.Hidden;
                     // New collections are built and then assigned, rather than edited in place, so
                     // the view gets one notice per property instead of one per item.
                     System.Collections.ObjectModel.ObservableCollection<Visibility> sv = new System.Collections.ObjectModel.ObservableCollection<Visibility>();
@@ -132,9 +133,6 @@ namespace mibelia.ViewModels
                         if (_mibeliaToViewsonic.GetNumConnections() > 1)
                         {
                             sv[i] = Visibility.Visible;
-                            // AllSelectionsVisibility is only ever raised here, never hidden
-                            // again. After reassigning to a single connection, it keeps its last
-                            // value.
                             AllSelectionsVisibility = Visibility.Visible;
                         }
                     }
@@ -752,16 +750,13 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _ctValues = value;
-                    // The notice names "CT", not "CTValues", so a binding on CTValues does not
-                    // update from this setter.
-                    OnPropertyChanged(new PropertyChangedEventArgs("CT"));
+                    OnPropertyChanged(new PropertyChangedEventArgs("CTValues"));
                 }
             }
         }
         string _selectedCTValue = string.Empty;
         /// <summary>
-        /// Unlike lamp and gamma, there is no empty check here. Any assignment, including null or
-        /// empty, sends "CTEMP_" plus the value.
+        /// Same pattern as the lamp selector, with the prefix "CTEMP_".
         /// </summary>
         public string SelectedCTValue
         {
@@ -771,12 +766,15 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _selectedCTValue = value;
-                    OpCodes op = OpCodes.DIRECT;
-                    string _commands = "CTEMP_" + value;
-                    logger.Info(string.Format("Processing command(s): {0}\n", _commands));
-                    ButtonEnabled = false;
-                    var task = new Task(() => processCommandsThread(op, _commands));
-                    task.Start();
+                    if (!string.IsNullOrEmpty(value))
+                    {
+                        OpCodes op = OpCodes.DIRECT;
+                        string _commands = "CTEMP_" + value;
+                        logger.Info(string.Format("Processing command(s): {0}\n", _commands));
+                        ButtonEnabled = false;
+                        var task = new Task(() => processCommandsThread(op, _commands));
+                        task.Start();
+                    }
                     OnPropertyChanged(new PropertyChangedEventArgs("SelectedCTValue"));
                 }
             }
@@ -805,16 +803,13 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _bcValues = value;
-                    // The notice names "BC", not "BCValues", so a binding on BCValues does not
-                    // update from this setter.
-                    OnPropertyChanged(new PropertyChangedEventArgs("BC"));
+                    OnPropertyChanged(new PropertyChangedEventArgs("BCValues"));
                 }
             }
         }
         string _selectedBCValue = string.Empty;
         /// <summary>
-        /// Like the colour-temperature selector, this sends "BCOLR_" plus the value on every
-        /// assignment, with no empty check.
+        /// Like the colour-temperature selector, with the prefix "BCOLR_".
         /// </summary>
         public string SelectedBCValue
         {
@@ -824,12 +819,15 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _selectedBCValue = value;
-                    OpCodes op = OpCodes.DIRECT;
-                    string _commands = "BCOLR_" + value;
-                    logger.Info(string.Format("Processing command(s): {0}\n", _commands));
-                    ButtonEnabled = false;
-                    var task = new Task(() => processCommandsThread(op, _commands));
-                    task.Start();
+                    if (!string.IsNullOrEmpty(value))
+                    {
+                        OpCodes op = OpCodes.DIRECT;
+                        string _commands = "BCOLR_" + value;
+                        logger.Info(string.Format("Processing command(s): {0}\n", _commands));
+                        ButtonEnabled = false;
+                        var task = new Task(() => processCommandsThread(op, _commands));
+                        task.Start();
+                    }
                     OnPropertyChanged(new PropertyChangedEventArgs("SelectedBCValue"));
                 }
             }
@@ -865,8 +863,7 @@ namespace mibelia.ViewModels
         }
         string _selectedCommandDelay = string.Empty;
         /// <summary>
-        /// The string must parse as an int, or Int32.Parse throws inside the setter. The notice is
-        /// raised as "SelectedCommandDelayValue", not under the property's own name.
+        /// The string must parse as an int, or Int32.Parse throws inside the setter.
         /// </summary>
         public string SelectedCommandDelay
         {
@@ -877,7 +874,7 @@ namespace mibelia.ViewModels
                 {
                     _selectedCommandDelay = value;
                     CommandDelay = Int32.Parse(_selectedCommandDelay);
-                    OnPropertyChanged(new PropertyChangedEventArgs("SelectedCommandDelayValue"));
+                    OnPropertyChanged(new PropertyChangedEventArgs("SelectedCommandDelay"));
                 }
             }
         }
@@ -898,8 +895,7 @@ namespace mibelia.ViewModels
             "60000",
         };
         /// <summary>
-        /// Replacing the list also re-applies the current read-timeout selection, which parses
-        /// _selectedReadTimeout as an int.
+        /// Replacing the list also re-applies the current read-timeout selection, if one was made.
         /// </summary>
         public System.Collections.ObjectModel.ObservableCollection<string> ReadTimeoutValues
         {
@@ -909,15 +905,15 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _readTimeoutValues = value;
-                    ReadTimeout = Int32.Parse(_selectedReadTimeout);
+                    if (Int32.TryParse(_selectedReadTimeout, out int readTimeout))
+                        ReadTimeout = readTimeout;
                     OnPropertyChanged(new PropertyChangedEventArgs("ReadTimeoutValues"));
                 }
             }
         }
         string _selectedReadTimeout = string.Empty;
         /// <summary>
-        /// The value must parse as an int, as with the command delay. The notice is raised as
-        /// "SelectedReadTimeoutValue".
+        /// The value must parse as an int, as with the command delay.
         /// </summary>
         public string SelectedReadTimeout
         {
@@ -928,7 +924,7 @@ namespace mibelia.ViewModels
                 {
                     _selectedReadTimeout = value;
                     ReadTimeout = Int32.Parse(_selectedReadTimeout);
-                    OnPropertyChanged(new PropertyChangedEventArgs("SelectedReadTimeoutValue"));
+                    OnPropertyChanged(new PropertyChangedEventArgs("SelectedReadTimeout"));
                 }
             }
         }
@@ -937,8 +933,8 @@ namespace mibelia.ViewModels
         public DelegateCommand<string> ClickOnToggleButtonCommand { get { return _clickOnToggleButtonCommand; } }
 
         /// <summary>
-        /// Only the plain-button command's can-execute state is refreshed here. The toggle command
-        /// is refreshed when ButtonSPALLChecked changes.
+        /// Both commands' can-execute state is refreshed here; the toggle command is also
+        /// refreshed when ButtonSPALLChecked changes.
         /// </summary>
         public bool ButtonEnabled
         {
@@ -951,6 +947,8 @@ namespace mibelia.ViewModels
                     OnPropertyChanged(new PropertyChangedEventArgs("ButtonEnabled"));
                     if (_clickOnButtonCommand != null)
                         _clickOnButtonCommand.RaiseCanExecuteChanged();
+                    if (_clickOnToggleButtonCommand != null)
+                        _clickOnToggleButtonCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -1008,8 +1006,7 @@ namespace mibelia.ViewModels
                 thread.Join();
 
                 List<Tuple<string, string>> resultList = null;
-                // Replies are fetched only for methods 6 and 7. For method 9, resultList stays
-                // null, the error branch runs, and ButtonEnabled is not set back to true here.
+                // Replies are fetched for the methods that sent: 6, 7 and 9.
                 switch (MIBELIAConfig.CommunicationMethod)
                 {
                     case 0:
@@ -1022,6 +1019,7 @@ namespace mibelia.ViewModels
 
                     case 6:
                     case 7:
+                    case 9:
                         resultList = MibeliaToViewsonic.getAnswers();
                         break;
                 }
@@ -1042,7 +1040,7 @@ namespace mibelia.ViewModels
                         {
                             if (op == OpCodes.DIRECT)
                             {
-                                string res = op.ToString();
+                                string res = directCommand;
                                 if (res.StartsWith("GAMMA"))
                                     op = OpCodes.GAMMA_GET;
                                 if (res.StartsWith("CTEMP"))

@@ -500,9 +500,9 @@ namespace mibelia.Views
 
                 TBMouseCoords.Text = string.Format("Click Coordinates: [{0} ; {1}] Current: {2}", Math.Round(dpiRetransfPoint.X), Math.Round(dpiRetransfPoint.Y), _currentPoint);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                //best effort here
+                _appendLogText(string.Format("ManipulatePolygon: Exception: {0}", ex.Message));
             }
 
 
@@ -567,10 +567,10 @@ namespace mibelia.Views
             if (e.LeftButton == MouseButtonState.Pressed)
             {
                 Point p = e.GetPosition(CanvOverallImage);
-                // Centres the main view on the clicked overview point. The point is scaled by the
-                // zoom, but the half marker size is subtracted without scaling.
-                ScrollViewer_ZommableImage.ScrollToHorizontalOffset(p.X * Zoom.Value - HRect.Width / 2);
-                ScrollViewer_ZommableImage.ScrollToVerticalOffset(p.Y * Zoom.Value - HRect.Height / 2);
+                // Centres the main view on the clicked overview point. The point and the half
+                // marker size are in image units, so both are scaled by the zoom.
+                ScrollViewer_ZommableImage.ScrollToHorizontalOffset((p.X - HRect.Width / 2) * Zoom.Value);
+                ScrollViewer_ZommableImage.ScrollToVerticalOffset((p.Y - HRect.Height / 2) * Zoom.Value);
             }
         }
 
@@ -692,7 +692,7 @@ namespace mibelia.Views
 
         private void OnScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            _oldMousePos = Mouse.GetPosition(ZoomableImage);
+            _oldMousePos = Mouse.GetPosition(ScrollViewer_ZommableImage);
             // The wheel changes zoom in 0.1 steps instead of scrolling, and is marked handled so
             // the viewer does not scroll too. While the middle button is held, the wheel is left
             // to the viewer.
@@ -731,10 +731,10 @@ namespace mibelia.Views
         private void onSnakeUpdated(object sender, DataTransferEventArgs e)
         {
 
-            if (this.Snake.Points.Count > 0)
+            if (this.Snake.Points.Count >= 3)
             {
-                // Any newly bound or edited point list is brought into hull order before it is
-                // drawn.
+                // Any newly bound or edited point list of three or more points is brought into
+                // hull order before it is drawn.
                 this.Snake.Points = this.CalculateConvexHull(this.Snake.Points.ToList());
                 this.DrawPolygon(GridSV, this.Snake.Points, _currentPoint, _normalBrush, _activeBrush);
             }

@@ -371,7 +371,7 @@ namespace Snakes.ImageHandling
             GC.KeepAlive(this);
 
             int il = internalWidthBits;
-            var wdiv8 = il >> 3;
+            var wdiv8 = w >> 3;
             // il is a multiple of 32, so this equals w mod 8. For w=100 and il=128, (100-128)&7 =
             // 4.
             var rdiv8 = (w - il) & 7;
@@ -397,7 +397,7 @@ namespace Snakes.ImageHandling
                 MorphInner(Im, Om, stride, 1, 7);
                 MorphLast(Im, Om, stride);
                 // Together with the first and the closing byte, the loop covers wdiv8 bytes, the
-                // full padded row.
+                // whole bytes of the row; the switch below takes its remaining rdiv8 pixels.
                 int width = wdiv8 - 1;
                 while (width > 1)
                 {

@@ -117,12 +117,16 @@ namespace System.Threading
 
         private void nh()
         {
-            // Kill is checked only between runs. In Continously mode without StopExecution, Join
-            // does not return.
+            // Kill is checked only between runs, so a run still going is stopped after its current
+            // Execute.
             this.threadKillEvent.Set();
+            this.threadStopEvent.Set();
             // The events are disposed only after the worker has exited, because it still waits on
-            // them.
-            this.thread.Join();
+            // them. On the UI thread its synchronous notifications are let through meanwhile, since
+            // Invoke waits for this thread.
+            while (!this.thread.Join(10))
+                if (this.IsHandleCreated && !this.InvokeRequired)
+                    Application.DoEvents();
             var myThreadIdleEvent = this.threadIdleEvent;
             if (myThreadIdleEvent != null)
                 myThreadIdleEvent.Dispose();
