@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using static System.Runtime.InteropServices.Marshal;
 
 namespace Snakes.ImageHandling
 {
@@ -40,9 +38,7 @@ namespace Snakes.ImageHandling
         {
             get
             {
-                var r = ((IntPtr)binaryBitmapData.Scan0.ToPointer());
-                GC.KeepAlive(this);
-                return (byte*)r;
+                return (byte*)binaryBitmapData.Scan0;
             }
         }
 
@@ -50,9 +46,7 @@ namespace Snakes.ImageHandling
         {
             get
             {
-                var r = binaryBitmapData.Stride;
-                GC.KeepAlive(this);
-                return r;
+                return binaryBitmapData.Stride;
             }
         }
 
@@ -65,8 +59,7 @@ namespace Snakes.ImageHandling
         {
             this.bitmap = new Bitmap(width, height, PixelFormat.Format1bppIndexed);
 
-            Rectangle fullRectangle = Rectangle.FromLTRB(0, 0, width, height);
-            this.foreGroundRectangle = fullRectangle;
+            this.foreGroundRectangle = Rectangle.FromLTRB(0, 0, width, height);
             // Addition binds tighter than &, so this rounds the width up to a multiple of 32 bits,
             // matching a stride padded to whole 32-bit words. Width 100 gives 131 & -32 = 128
             // bits, 16 bytes per row.
@@ -76,13 +69,10 @@ namespace Snakes.ImageHandling
 
         }
 
-        private void nd()
+        private void DisposeBitmap()
         {
-            var myBmtp = bitmap;
-            if (myBmtp != null)
-                myBmtp.Dispose();
-
-            GC.KeepAlive(this);
+            if (bitmap != null)
+                bitmap.Dispose();
         }
 
         /// <summary>
@@ -111,17 +101,10 @@ namespace Snakes.ImageHandling
             int bitPosition = internalWidthBits * y + x;
 
 
-            *bytePtr = (byte*)(pixels + (bitPosition >> 3));
+            *bytePtr = pixels + (bitPosition >> 3);
 
 
-            var  @byte = (int)(1 << 7 - (bitPosition & 7));
-            // Only values from 127 up are shifted by 256. Their low eight bits are unchanged, so
-            // the stored byte and every AND result stay the same. Every such adjustment below
-            // works the same way.
-            if (@byte > 127)
-                @byte -= 0x100;
-            
-            *mask = (byte) @byte;
+            *mask = (byte)(1 << 7 - (bitPosition & 7));
 
 
 
@@ -130,24 +113,18 @@ namespace Snakes.ImageHandling
         }
 
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool IsPositionValid(int x, int y)
         {
-            var r = ((((x >= 0) && (x < bitmap.Width)) && (y >= 0)) && (y < bitmap.Height) ? 1 : 0) != 0;
-            GC.KeepAlive(this);
-            return r;
+            return x >= 0 && x < bitmap.Width && y >= 0 && y < bitmap.Height;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool CheckBit(int x, int y)
         {
             int bitPosition = internalWidthBits * y + x;
 
-            byte* bytePtr = (byte*)(pixels + (bitPosition >> 3));
+            byte* bytePtr = pixels + (bitPosition >> 3);
 
-            var mask = (int)(1 << 7 - (bitPosition & 7));
-            if (mask > 127)
-                mask -= 0x100;
+            int mask = 1 << 7 - (bitPosition & 7);
 
             return ((*bytePtr & mask) != 0);
         }
@@ -156,11 +133,9 @@ namespace Snakes.ImageHandling
         {
             int bitPosition = internalWidthBits * y + x;
 
-            byte* bytePtr = (byte*)(pixels + (bitPosition >> 3));
+            byte* bytePtr = pixels + (bitPosition >> 3);
 
-            var mask = (int)(1 << 7 - (bitPosition & 7));
-            if (mask > 127)
-                mask -= 0x100;
+            int mask = 1 << 7 - (bitPosition & 7);
 
             *bytePtr = (byte)(mask | *bytePtr);
 
@@ -171,7 +146,7 @@ namespace Snakes.ImageHandling
         {
             int bitPosition = internalWidthBits * y + x;
 
-            byte* bytePtr = (byte*)(pixels + (bitPosition >> 3));
+            byte* bytePtr = pixels + (bitPosition >> 3);
 
 
             *bytePtr = (byte)(~(1 << 7 - (bitPosition & 7)) & *bytePtr);
@@ -183,12 +158,10 @@ namespace Snakes.ImageHandling
         {
             int bitPosition = internalWidthBits * y + x;
 
-            byte* bytePtr = (byte*)(pixels + (bitPosition >> 3));
+            byte* bytePtr = pixels + (bitPosition >> 3);
 
 
-            var mask = (int)(1 << 7 - (bitPosition & 7));
-            if (mask > 127)
-                mask -= 0x100;
+            int mask = 1 << 7 - (bitPosition & 7);
 
 
             *bytePtr = (byte)(mask ^ *bytePtr);
@@ -201,11 +174,9 @@ namespace Snakes.ImageHandling
         /// </summary>
         public void SetBorderBits()
         {
-            Bitmap bmp = bitmap;
+            int width = bitmap.Width;
 
-            var width = bmp.Width;
-
-            int height = bmp.Height;
+            int height = bitmap.Height;
 
 
 
@@ -223,11 +194,9 @@ namespace Snakes.ImageHandling
 
         public void ResetBorderBits()
         {
-            Bitmap bmp = bitmap;
+            int width = bitmap.Width;
 
-            var width = bmp.Width;
-
-            int height = bmp.Height;
+            int height = bitmap.Height;
 
 
             for (int y = 0; y < height; y++)
@@ -248,9 +217,9 @@ namespace Snakes.ImageHandling
         /// </summary>
         public void CalcBoundingBox()
         {
-            var height = bitmap.Height;
+            int height = bitmap.Height;
 
-            var stride = binaryBitmapData.Stride; GC.KeepAlive(this);
+            int stride = binaryBitmapData.Stride;
 
             int minX, minY, maxX, maxY;
 
@@ -309,9 +278,7 @@ namespace Snakes.ImageHandling
                 left = 0;
             }
 
-            Rectangle boundingBox = Rectangle.FromLTRB(left, top, right, bottom);
-            foreGroundRectangle = boundingBox;
-            GC.KeepAlive(this);
+            foreGroundRectangle = Rectangle.FromLTRB(left, top, right, bottom);
         }
 
         /// <summary>
@@ -364,17 +331,14 @@ namespace Snakes.ImageHandling
 
             int w = bitmap.Width;
 
-            var h = bitmap.Height;
+            int h = bitmap.Height;
 
             int stride = binaryBitmapData.Stride;
 
-            GC.KeepAlive(this);
-
-            int il = internalWidthBits;
-            var wdiv8 = w >> 3;
-            // il is a multiple of 32, so this equals w mod 8. For w=100 and il=128, (100-128)&7 =
-            // 4.
-            var rdiv8 = (w - il) & 7;
+            int wdiv8 = w >> 3;
+            // internalWidthBits is a multiple of 32, so this equals w mod 8. For w=100 and
+            // internalWidthBits=128, (100-128)&7 = 4.
+            int rdiv8 = (w - internalWidthBits) & 7;
 
             var bm = new BinaryBitmap(w, h);
 
@@ -447,8 +411,6 @@ namespace Snakes.ImageHandling
                 bitmap.Dispose();
             bitmap = bm.bitmap;
 
-            GC.KeepAlive(this);
-
         }
 
         private delegate void Morph_Func_Inner_Delegate(byte* Im, byte* Om, int w, int start, int end);
@@ -458,15 +420,11 @@ namespace Snakes.ImageHandling
         /// </summary>
         private void Erode_Ones_First(byte* Im, byte* Om, int w)
         {
-            var ow = Im - w;
+            var above = Im - w;
 
-            if ((Im[w - 1] & ow[-1] & Im[-1] & 0x1) != 0 && (Im[w] & ow[0] & Im[0] & 0xC0) == 0xC0)
+            if ((Im[w - 1] & above[-1] & Im[-1] & 0x1) != 0 && (Im[w] & above[0] & Im[0] & 0xC0) == 0xC0)
             {
-                var @byte2 = (int) Om[0] | 0x80;
-                if (@byte2 >= 127) @byte2 -= 0x100;
-
-              
-                Om[0] = (byte) @byte2;
+                Om[0] |= 0x80;
 
             }
 
@@ -474,28 +432,18 @@ namespace Snakes.ImageHandling
 
         private void Erode_Ones_Inner(byte* Im, byte* Om, int w, int start, int end)
         {
-            var I = Im;
-            var O = Om;
-
             int index, mask;
             // A bit of K is set where that column is set in all three rows.
-            var K = (int) (I[-w] & I[w] & I[0]);
-            if (K >= 127)
-                K -= 0x100;
+            int K = Im[-w] & Im[w] & Im[0];
             for (index = start; index < end; index++)
             {
                 // The mask covers bits index-1 to index+1. Index 1 gives 0xE0, and index 6 gives
                 // 0xE0>>5 = 0x07.
                 mask = 224 >> (index - 1);
-                if (mask >= 127)
-                    mask -= 0x100;
 
                 if ((mask & K) == mask)
                 {
-                    var @byte = 128 >> index | O[0];
-                    if (@byte >= 127) @byte -= 0x100;
-
-                    O[0] = (byte) @byte;
+                    Om[0] |= (byte)(128 >> index);
                 }
             }
         }
@@ -506,23 +454,13 @@ namespace Snakes.ImageHandling
         /// </summary>
         private void Erode_Ones_Last(byte* Im, byte* Om, int w)
         {
-            var ow = Im - w;
+            var above = Im - w;
 
-            var @byte = (int)(Im[w] & ow[0] & Im[0] & 0x3);
-            if (@byte >= 127) @byte -= 0x100;
-
-            if ((sbyte)@byte == 0x3)
+            if ((Im[w] & above[0] & Im[0] & 0x3) == 0x3)
             {
-                var byte2 = (int)(Im[w + 1] & ow[1] & Im[1] & 0x80);
-                if (byte2 >= 127) byte2 -= 0x100;
-
-
-                if (byte2 != 0)
+                if ((Im[w + 1] & above[1] & Im[1] & 0x80) != 0)
                 {
-                    var byte3 = (int)Om[0]| 0x1;
-                    if (byte3 >= 127) byte3 -= 0x100;
-
-                    Om[0] = (byte) byte3;
+                    Om[0] |= 0x1;
                 }
             }
         }
@@ -533,71 +471,35 @@ namespace Snakes.ImageHandling
         /// </summary>
         private void Dilate_Ones_First(byte* Im, byte* Om, int w)
         {
-            var iu = Om - w;
+            var above = Om - w;
 
-            if ((sbyte)(Im[0] & 0x80) != 0)
+            if ((Im[0] & 0x80) != 0)
             {
-                var byte2 = (int)iu[-1] | 0x1;
-                if (byte2 >= 127) byte2 -= 0x100;
-
-                iu[-1] = (byte)byte2;
-
-                var byte4 = (int)iu[0] | 0xC0;
-                if (byte4 >= 127) byte4 -= 0x100;
-
-                iu[0] = (byte)byte4;
-
-                var byte6 = (int)Om[-1] | 0x1;
-                if (byte6 >= 127) byte6 -= 0x100;
-
-                Om[-1] = (byte) byte6;
-
-                var byte8 = (int)Om[0] | 0xC0;
-                if (byte8 >= 127) byte8 -= 0x100;
-
-                Om[0] = (byte)byte8;
-
-                var byte10 = (int)Om[w - 1] | 0x1;
-                if (byte10 >= 127) byte10 -= 0x100;
-
-                Om[w - 1] = (byte) byte10;
-
-                var byte12 = (int)Om[w] | 0xC0;
-                if (byte12 >= 127) byte12 -= 0x100;
-
-                Om[w] = (byte) byte12;
+                above[-1] |= 0x1;
+                above[0] |= 0xC0;
+                Om[-1] |= 0x1;
+                Om[0] |= 0xC0;
+                Om[w - 1] |= 0x1;
+                Om[w] |= 0xC0;
             }
         }
 
         private void Dilate_Ones_Inner(byte* Im, byte* Om, int w, int start, int end)
         {
-            var i = Om - w;
+            var above = Om - w;
 
             int index;
             for (index = start; index < end; index++)
             {
                 // The same three-bit window as in erosion, ORed into all three output rows for
                 // each set centre bit.
-                var K = 224 >> (index - 1);
-                if (K >= 127) K -= 0x100;
+                byte K = (byte)(224 >> (index - 1));
 
                 if ((128 >> index & Im[0])!= 0)
                 {
-                    var byte2 = (int) i[0] | K;
-                    if (byte2 >= 127)
-                		byte2-= 0x100;
-				i[0] = (byte) byte2;
-                    
-
-                    var byte4 = (int) Om[0] | K;
-                    if (byte4 >= 127) byte4 -= 0x100;
-
-                    Om[0] = (byte) byte4;
-
-                    var byte6 = (int)K | Om[w];
-                    if (byte6 >= 127) byte6 -= 0x100;
-
-                    Om[w] = (byte)byte6;
+                    above[0] |= K;
+                    Om[0] |= K;
+                    Om[w] |= K;
                 }
             }
         }
@@ -607,47 +509,24 @@ namespace Snakes.ImageHandling
         /// </summary>
         private void Dilate_Ones_Last(byte* Im, byte* Om, int w)
         {
-            var i = Om - w;
+            var above = Om - w;
 
-            if ((sbyte)(Im[0] & 1) != 0)
+            if ((Im[0] & 1) != 0)
             {
-                var @byte = (int)i[0]| 0x3;
-                if (@byte >= 127) @byte -= 0x100;
-
-                 i[0] = (byte) @byte;
-
-                var byte2 = (int)i[1] | 0x80;
-                if (byte2 >= 127) byte2 -= 0x100;
-
-                i[1] = (byte) byte2;
-
-                var byte4 = (int)Om[0] | 0x3;
-                if (byte4 >= 127) byte4 -= 0x100;
-
-                Om[0] = (byte) byte4;
-
-                var byte6 = (int)Om[1] | 0x80;
-                if (byte6 >= 127) byte6 -= 0x100;
-
-                Om[1] = (byte) byte6;
-
-                var byte8 = (int)Om[w] | 0x3;
-                if (byte8 >= 127) byte8 -= 0x100;
-
-                Om[w] = (byte) byte8;
-
-                var byte10 = (int)Om[w + 1] | 0x80;
-                if (byte10 >= 127) byte10 -= 0x100;
-
-                Om[w + 1] = (byte)byte10;
+                above[0] |= 0x3;
+                above[1] |= 0x80;
+                Om[0] |= 0x3;
+                Om[1] |= 0x80;
+                Om[w] |= 0x3;
+                Om[w + 1] |= 0x80;
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
-                nd();
+                DisposeBitmap();
             }
         }
 
@@ -655,7 +534,6 @@ namespace Snakes.ImageHandling
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

@@ -53,12 +53,10 @@ namespace Snakes.ImageHandling
 		public void AssignBitmap(BinaryBitmap bitmap)
 		{
 			this.unmodifiedRegion = bitmap;
-			BinaryBitmap visited = new BinaryBitmap(this.unmodifiedRegion.Bmp.Width, bitmap.Bmp.Height);
-			this.visitedRegion = visited;
-			visited.Lock();
+			this.visitedRegion = new BinaryBitmap(this.unmodifiedRegion.Bmp.Width, bitmap.Bmp.Height);
+			this.visitedRegion.Lock();
 			this.visitedRegion.Clear(0);
 			this.visitedRegion.Unlock();
-			GC.KeepAlive(this);
 		}
 
 		public void FindContours()
@@ -66,48 +64,40 @@ namespace Snakes.ImageHandling
 			this.innerContours.Clear();
 			this.outerContours.Clear();
 			ContourTracer.DirectionalPoint DP = new ContourTracer.DirectionalPoint();
-			bool flag;
-			int h = this.unmodifiedRegion.Bmp.Width;
-			int h2 = this.unmodifiedRegion.Bmp.Height;
+			bool previousSet;
+			int width = this.unmodifiedRegion.Bmp.Width;
+			int height = this.unmodifiedRegion.Bmp.Height;
 			this.maxContourLength = 0;
 			this.unmodifiedRegion.Lock();
 			this.visitedRegion.Lock();
 			int y = 1;
 			int x;
-			while (y < h2 - 1)
+			while (y < height - 1)
 			{
-				// flag records whether the previous pixel in this row was set, and it resets at
-				// each row.
-				flag = false;
+				// previousSet records whether the previous pixel in this row was set, and it resets
+				// at each row.
+				previousSet = false;
 				x = 1;
-				while (x < h - 1)
+				while (x < width - 1)
 				{
 					if (this.unmodifiedRegion.CheckBit(x, y))
 					{
 						// An unvisited background-to-foreground step starts an outer contour at
 						// that pixel, heading +x.
-						if (!flag && !this.visitedRegion.CheckBit(x, y))
+						if (!previousSet && !this.visitedRegion.CheckBit(x, y))
 						{
 							DP.Pixel.X = x;
 							DP.Pixel.Y = y;
 							DP.Delta = 0;
 							this.TraceOuterContour(DP);
 
-                            int lastIndex = outerContours.Count - 1;
-                            int currentMax = maxContourLength;
-                            int contourLength = ((ArrayList)outerContours[lastIndex]).Count;
-                            if (currentMax >= contourLength)
-                            {
-                                contourLength = currentMax;
-                            }
-
-                            maxContourLength = contourLength;
+                            maxContourLength = Math.Max(maxContourLength, ((ArrayList)outerContours[outerContours.Count - 1]).Count);
 						}
-						flag = true;
+						previousSet = true;
 					}
 					else
 					{
-						if (flag && !this.visitedRegion.CheckBit(x, y))
+						if (previousSet && !this.visitedRegion.CheckBit(x, y))
 						{
 							// An unvisited foreground-to-background step starts an inner contour
 							// at the last foreground pixel, heading +y.
@@ -116,17 +106,9 @@ namespace Snakes.ImageHandling
 							DP.Delta = 1;
 							this.TraceInnerContour(DP);
 
-                            int lastIndex = innerContours.Count - 1;
-                            int currentMax = maxContourLength;
-                            int contourLength = ((ArrayList)innerContours[lastIndex]).Count;
-                            if (currentMax >= contourLength)
-                            {
-                                contourLength = currentMax;
-                            }
-
-							maxContourLength = contourLength;
+                            maxContourLength = Math.Max(maxContourLength, ((ArrayList)innerContours[innerContours.Count - 1]).Count);
 						}
-						flag = false;
+						previousSet = false;
 					}
 					// Every scanned pixel is marked, so each contour start is taken at most once.
 					this.visitedRegion.SetBit(x, y);
@@ -136,23 +118,22 @@ namespace Snakes.ImageHandling
 			}
 			this.unmodifiedRegion.Unlock();
 			this.visitedRegion.Unlock();
-			GC.KeepAlive(this);
 		}
 
 		private void TraceOuterContour(ContourTracer.DirectionalPoint start)
 		{
-			ArrayList value = new ArrayList();
+			ArrayList contour = new ArrayList();
 			// The list is added before tracing, so it is the last entry, which FindContours reads
 			// right afterwards.
-			this.outerContours.Add(value);
-			this.TraceContour(start, value);
+			this.outerContours.Add(contour);
+			this.TraceContour(start, contour);
 		}
 
 		private void TraceInnerContour(ContourTracer.DirectionalPoint start)
 		{
-			ArrayList value = new ArrayList();
-			this.innerContours.Add(value);
-			this.TraceContour(start, value);
+			ArrayList contour = new ArrayList();
+			this.innerContours.Add(contour);
+			this.TraceContour(start, contour);
 		}
 
 		/// <summary>
@@ -200,23 +181,20 @@ namespace Snakes.ImageHandling
 		/// </summary>
 		private void FindSuccessor(ContourTracer.DirectionalPoint DP)
 		{
-			System.Drawing.Point point = default(System.Drawing.Point);
-			int num = 0;
+			Point point;
+			int misses = 0;
 			while (true)
 			{
-				int delta = DP.Delta;
-				System.Drawing.Size range = ContourTracer.delta[delta];
-				point = DP.Pixel + range;
+				point = DP.Pixel + ContourTracer.delta[DP.Delta];
 				if (this.unmodifiedRegion.CheckBit(point.X, point.Y))
 				{
 					break;
 				}
 				this.visitedRegion.SetBit(point.X, point.Y);
 				DP.Delta = (DP.Delta + 1) % 4;
-				num++;
-				if (num >= 3)
+				misses++;
+				if (misses >= 3)
 				{
-					GC.KeepAlive(this);
 					return;
 				}
 			}
@@ -227,15 +205,11 @@ namespace Snakes.ImageHandling
 		{
 			// Index order is +x, +y, -x, -y, so Delta+1 turns clockwise in y-down image
 			// coordinates.
-			ContourTracer.delta = new System.Drawing.Size[4];
-			System.Drawing.Size offset = new System.Drawing.Size(1, 0);
-			ContourTracer.delta[0] = offset;
-			offset = new System.Drawing.Size(0, 1);
-			ContourTracer.delta[1] = offset;
-			offset = new System.Drawing.Size(-1, 0);
-			ContourTracer.delta[2] = offset;
-			offset = new System.Drawing.Size(0, -1);
-			ContourTracer.delta[3] = offset;
+			ContourTracer.delta = new Size[4];
+			ContourTracer.delta[0] = new Size(1, 0);
+			ContourTracer.delta[1] = new Size(0, 1);
+			ContourTracer.delta[2] = new Size(-1, 0);
+			ContourTracer.delta[3] = new Size(0, -1);
 		}
 
         private class DirectionalPoint

@@ -99,10 +99,8 @@ namespace System.Threading
                 this.threadStopEvent = new System.Threading.AutoResetEvent(false);
                 // A new Thread is a foreground thread by default, so it keeps the process alive
                 // until the kill event ends ThreadProc.
-                Thread workerThread = new Thread(this.ThreadProc);
-                this.thread = workerThread;
-                workerThread.Start();
-                GC.KeepAlive(this);
+                this.thread = new Thread(this.ThreadProc);
+                this.thread.Start();
                 completed = true;
             }
             finally
@@ -115,7 +113,7 @@ namespace System.Threading
             }
         }
 
-        private void nh()
+        private void StopThread()
         {
             // Kill is checked only between runs, so a run still going is stopped after its current
             // Execute.
@@ -127,43 +125,38 @@ namespace System.Threading
             while (!this.thread.Join(10))
                 if (this.IsHandleCreated && !this.InvokeRequired)
                     Application.DoEvents();
-            var myThreadIdleEvent = this.threadIdleEvent;
-            if (myThreadIdleEvent != null)
-                myThreadIdleEvent.Dispose();
-            var myThreadKillEvent = this.threadKillEvent;
-            if (myThreadKillEvent != null)
-                myThreadKillEvent.Dispose();
-            var myThreadStartEvent = this.threadStartEvent;
-            if (myThreadStartEvent != null)
-                myThreadStartEvent.Dispose();
+            if (this.threadIdleEvent != null)
+                this.threadIdleEvent.Dispose();
+            if (this.threadKillEvent != null)
+                this.threadKillEvent.Dispose();
+            if (this.threadStartEvent != null)
+                this.threadStartEvent.Dispose();
             
-            var myThreadStopEvent = this.threadStopEvent;
-            if (myThreadStopEvent != null)
-                myThreadStopEvent.Dispose();
-            GC.KeepAlive(this);
+            if (this.threadStopEvent != null)
+                this.threadStopEvent.Dispose();
         }
 
-        protected void raise_ExecutionStarted(object value0, EventArgs value1)
+        protected void raise_ExecutionStarted(object sender, EventArgs e)
         {
             // The local copy keeps an unsubscribe between the check and the call from causing a
             // null call.
             var handler = this.ExecutionStarted;
             if (handler != null)
-                handler(value0, value1);
+                handler(sender, e);
         }
 
-        protected void raise_ExecutionStopped(object value0, EventArgs value1)
+        protected void raise_ExecutionStopped(object sender, EventArgs e)
         {
             var handler = this.ExecutionStopped;
             if (handler != null)
-                handler(value0, value1);
+                handler(sender, e);
         }
 
-        protected void raise_OneExecutionComplete(object value0, EventArgs value1)
+        protected void raise_OneExecutionComplete(object sender, EventArgs e)
         {
             var handler = this.OneExecutionComplete;
             if (handler != null)
-                handler(value0, value1);
+                handler(sender, e);
         }
 
         private void OnExecutionStarted(object sender, EventArgs e)
@@ -187,7 +180,6 @@ namespace System.Threading
             // between the request and the run.
             this.threadIdleEvent.Reset();
             this.threadStartEvent.Set();
-            GC.KeepAlive(this);
         }
 
         public void StopExecution()
@@ -195,7 +187,6 @@ namespace System.Threading
             // The auto-reset event stays set until consumed. A stop requested while idle makes the
             // next start skip Execute and go straight to the stopped notification.
             this.threadStopEvent.Set();
-            GC.KeepAlive(this);
         }
 
         private void ThreadProc()
@@ -208,7 +199,7 @@ namespace System.Threading
             };
             // When both events are set, WaitAny returns the lower index, so a pending start runs
             // before kill is seen.
-            while (WaitHandle.WaitAny(waitHandle, -1, false) == 0)
+            while (WaitHandle.WaitAny(waitHandle, Timeout.Infinite, false) == 0)
             {
                 switch (this.NotificationMode)
                 {
@@ -282,17 +273,16 @@ namespace System.Threading
                 }
             }
             Trace.WriteLine(string.Format("Thread beendet:  ID = {0},  Name = '{1}'", this.thread.ManagedThreadId, this.Name));
-            GC.KeepAlive(this);
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
-                    this.nh();
+                    this.StopThread();
                 }
                 finally
                 {
