@@ -124,8 +124,7 @@ internal class MIBELIASnakeServer
         //example for SnakePoints="100,200 150,200 200,270 150,66"
         Action<List<WPoint>, bool> updateSnakeAction = (points, postControl) =>
         {
-            var newPC = new System.Windows.Media.PointCollection((IEnumerable<WPoint>)points);
-            snakeViewModel.SnakePoints = newPC;
+            snakeViewModel.SnakePoints = new System.Windows.Media.PointCollection(points);
             snakeViewModel.ButtonEnabled = postControl;
         };
         WPFApplication.Current.Dispatcher.Invoke(updateSnakeAction, findWallCornersInSnake(e.contour), e.postControl);
@@ -151,9 +150,8 @@ internal class MIBELIASnakeServer
         {
             snakeServer.StopMainLoop();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            string message = ex.Message;
             return false;
         }
 

@@ -57,7 +57,7 @@ namespace mibelia
                 TCPConnectionState conn,
                  processCommandDelegate processFunc,
                 getAnswersDelegate getAnswersFunc,
-                getViewModeDelegate getViemModeFunc,
+                getViewModeDelegate getViewModeFunc,
                 Logger extlogger)
             {
                 byte[] buffer = new byte[_bufferSize];
@@ -97,8 +97,8 @@ namespace mibelia
                                         conn.Write(bytes, 0, bytes.Length);
                                     }
                                     extlogger.Info(string.Format("\n"));
-                                    conn.WriteByte((byte)10);
-                                    conn.WriteByte((byte)13);
+                                    conn.WriteByte(10);
+                                    conn.WriteByte(13);
                                 }
                                 catch (Exception ex)
                                 {

@@ -621,9 +621,7 @@ namespace mibelia
             {
                 viewMode = 255;
             }
-            byte returnValue = viewMode;
-
-            return returnValue;
+            return viewMode;
         }
 
         private class TCPHandler : TcpConnectionHandler

@@ -52,7 +52,7 @@ namespace mibelia
                 TCPConnectionState conn,
                 processCommandDelegate processFunc,
                 getAnswersDelegate getAnswersFunc,
-                getViewModeDelegate getViemModeFunc,
+                getViewModeDelegate getViewModeFunc,
                 Logger logger)
             {
                 byte[] buffer = new byte[_bufferSize];
@@ -90,8 +90,8 @@ namespace mibelia
                                         conn.Write(Encoding.UTF8.GetBytes(chars), 0, chars.Length);
                                     }
                                     logger.Info(string.Format("\n"));
-                                    conn.WriteByte((byte)10);
-                                    conn.WriteByte((byte)13);
+                                    conn.WriteByte(10);
+                                    conn.WriteByte(13);
                                 }
                                 catch (Exception ex)
                                 {

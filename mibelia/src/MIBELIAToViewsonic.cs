@@ -80,7 +80,7 @@ namespace mibelia
                 return true;
             }
 
-            public override void OnReceiveData(TCPConnectionState conn, processCommandDelegate processFunc, getAnswersDelegate getAnswersFunc, getViewModeDelegate getViemModeFunc,
+            public override void OnReceiveData(TCPConnectionState conn, processCommandDelegate processFunc, getAnswersDelegate getAnswersFunc, getViewModeDelegate getViewModeFunc,
                 LogBase.Logger logger)
             {
                 byte answer = 0;
@@ -663,7 +663,7 @@ namespace mibelia
                         switch (command)
                         {
                             case "PWR_ON":
-                                var discard = conn.Read();
+                                conn.Read();
 
                                 Thread.Sleep(500);
                                 //Query Power Status
@@ -681,7 +681,7 @@ namespace mibelia
                                 answerString = mapByteResponseToString(data, PWRONAnswerMap);
                                 break;
                             case "PWR_OFF":
-                                var discard2 = conn.Read();
+                                conn.Read();
 
                                 //Query Power Status
                                 conn.Write("PWR?");
@@ -1110,7 +1110,7 @@ namespace mibelia
             threadList = new List<Thread>();
             _barrierStart = new Barrier(activeConnections);
             _barrierEnd = new Barrier(activeConnections);
-            var _threadindex = 0;
+            var threadIndex = 0;
 
             for (var i = 0; i < _connections.Count; i++)
                 if (selectedConnections[i])
@@ -1121,8 +1121,8 @@ namespace mibelia
                     {
                         var t = new Thread(() => processCommandSequenceSingle(conn, command));
                         threadList.Add(t);
-                        threadList[_threadindex].Start();
-                        _threadindex++;
+                        threadList[threadIndex].Start();
+                        threadIndex++;
                     }
                     catch (Exception e)
                     {
@@ -1225,17 +1225,17 @@ namespace mibelia
 
             if (_3dBrightness.Length != 0)
             {
-                var _b = "Measured brightness: ";
+                var brightnessLog = "Measured brightness: ";
 
                 for (var i = 0; i < _connections.Count; i++)
                 {
-                    _b += $"{_3dBrightness[i]} ";
+                    brightnessLog += $"{_3dBrightness[i]} ";
 
                     if (_3dBrightness[i] > _mibeliaConfig.Threshold && selectedConnections[i])
                         observableCollection[i] = false;
                 }
 
-                logger.Info(_b);
+                logger.Info(brightnessLog);
                 logger.Info("\n");
                 processCommandInternal("3D_SWAP_ON", observableCollection);
                 _answers.Clear();

@@ -80,10 +80,7 @@ namespace mibelia.Views
         {
             Point p1Norm = Normalize(p1);
             Point p2Norm = Normalize(p2);
-            var tempC = p1Norm.X * p2Norm.X;
-            var tempD = p1Norm.Y * p2Norm.Y;
-            var cosAlpha = tempC + tempD;
-            return cosAlpha;
+            return p1Norm.X * p2Norm.X + p1Norm.Y * p2Norm.Y;
         }
 
         private double DistanceBetween(Point p1, Point P2)
@@ -98,8 +95,8 @@ namespace mibelia.Views
             // TransformToDevice holds the display scale factor. Dividing the raw window DPI by it
             // gives 96 at any scaling, e.g. 144/1.5.
             Matrix m = PresentationSource.FromVisual(Application.Current.MainWindow).CompositionTarget.TransformToDevice;
-            DisplayDPIHelper hepler = new DisplayDPIHelper();
-            List<uint> outDPI = hepler.GetDpiForWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle);
+            DisplayDPIHelper helper = new DisplayDPIHelper();
+            List<uint> outDPI = helper.GetDpiForWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle);
             if (m.M11 > 0.0 && m.M22 > 0.0)
             {
                 dpiList.Add(outDPI[0] / m.M11);//scaled DPI
@@ -158,9 +155,7 @@ namespace mibelia.Views
 
             Point pZoomed = new Point(p.X * this.Zoom.Value, p.Y * this.Zoom.Value);
 
-            var pRet = DPITransformedPoint(pZoomed);
-
-            return pRet;
+            return DPITransformedPoint(pZoomed);
         }
 
         /// <summary>
@@ -230,16 +225,16 @@ namespace mibelia.Views
         /// Returns the index of the first point at the smallest distance; ties keep the lower
         /// index. An empty collection gives 0.
         /// </summary>
-        private int FindClosedPointIdx(PointCollection points, Point point)
+        private int FindClosestPointIdx(PointCollection points, Point point)
         {
-            int closedPointIdx;
+            int closestPointIdx;
             double minDist;
             double newDist;
 
             if (points == null)
-                throw new ArgumentException("FindClosedPointIdx:  point set required", "points");
+                throw new ArgumentException("FindClosestPointIdx:  point set required", "points");
 
-            closedPointIdx = 0;
+            closestPointIdx = 0;
             minDist = double.MaxValue;
 
             for (int i = 0; i < points.Count; ++i)
@@ -247,12 +242,12 @@ namespace mibelia.Views
                 newDist = this.DistanceBetween(points[i], point);
                 if (newDist < minDist)
                 {
-                    closedPointIdx = i;
+                    closestPointIdx = i;
                     minDist = newDist;
                 }
             }
 
-            return closedPointIdx;
+            return closestPointIdx;
         }
 
         /// <summary>
@@ -263,7 +258,7 @@ namespace mibelia.Views
         {
             PointCollection retQuad;
             PointCollection mqQuad;
-            int closedPointIdx;
+            int closestPointIdx;
 
             if (oldQuad == null)
                 throw new ArgumentException("AdjustQuad: oldQuad == null", "oldQuad");
@@ -276,11 +271,11 @@ namespace mibelia.Views
 
             try
             {
-                closedPointIdx = FindClosedPointIdx(oldQuad, mousePoint);
+                closestPointIdx = FindClosestPointIdx(oldQuad, mousePoint);
                 // This writes the mouse position straight into the caller's collection before the
                 // hull test, so the corner is moved even when the old quad is returned unchanged
                 // below.
-                oldQuad[closedPointIdx] = mousePoint;
+                oldQuad[closestPointIdx] = mousePoint;
                 mqQuad = CalculateConvexHull(oldQuad.ToList());
                 // A drag that leaves one corner inside the other three gives a hull of three
                 // points; only a four-point hull replaces the quad.
@@ -494,7 +489,7 @@ namespace mibelia.Views
                 this.Snake.Points = AdjustQuad(this.Snake.Points, dpiRetransfPoint);
                 // The active corner is found again after the hull reorder, because its index may
                 // have changed.
-                _currentPoint = FindClosedPointIdx(this.Snake.Points, dpiRetransfPoint);
+                _currentPoint = FindClosestPointIdx(this.Snake.Points, dpiRetransfPoint);
 
                 this.DrawPolygon(GridSV, this.Snake.Points, _currentPoint, _normalBrush, _activeBrush);
 
@@ -592,13 +587,13 @@ namespace mibelia.Views
 
                     // Scrolls opposite to the drag, so the image follows the cursor. The start
                     // position is moved forward on each move so the shifts do not add up.
-                    double vShift = (actualPos.X - _oldMousePos.X);
-                    double hShift = (actualPos.Y - _oldMousePos.Y);
+                    double hShift = (actualPos.X - _oldMousePos.X);
+                    double vShift = (actualPos.Y - _oldMousePos.Y);
 
                     _oldMousePos = actualPos;
 
-                    ScrollViewer_ZommableImage.ScrollToHorizontalOffset(ScrollViewer_ZommableImage.HorizontalOffset - vShift);
-                    ScrollViewer_ZommableImage.ScrollToVerticalOffset(ScrollViewer_ZommableImage.VerticalOffset - hShift);
+                    ScrollViewer_ZommableImage.ScrollToHorizontalOffset(ScrollViewer_ZommableImage.HorizontalOffset - hShift);
+                    ScrollViewer_ZommableImage.ScrollToVerticalOffset(ScrollViewer_ZommableImage.VerticalOffset - vShift);
                 }
             }
             catch (Exception ex)

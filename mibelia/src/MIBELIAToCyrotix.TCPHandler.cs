@@ -59,7 +59,7 @@ public partial class MIBELIAToCyrotix
             _receivedStr = "";
         }
 
-        public override void OnReceiveData(TCPConnectionState conn, processCommandDelegate processFunc, getAnswersDelegate getAnswersFunc, getViewModeDelegate getViemModeFunc, LogBase.Logger logger)
+        public override void OnReceiveData(TCPConnectionState conn, processCommandDelegate processFunc, getAnswersDelegate getAnswersFunc, getViewModeDelegate getViewModeFunc, LogBase.Logger logger)
         {
                 byte n2sanswer = 0; //Standard answer is on/projecting
 
