@@ -11,7 +11,7 @@ namespace mibelia
         // com serial port
         private MIBELIAComConnection _comConnection;
         private string _comPort;
-        private int _boudrate;
+        private int _baudrate;
         private Parity _parity;
         private int _databits;
         private StopBits _stopBits;
@@ -100,7 +100,7 @@ namespace mibelia
         /// The serial constructor only prepares the port; nothing is opened until Open. The
         /// defaults are 19200 baud, 8 data bits, no parity and one stop bit.
         /// </summary>
-        public MIBELIABenqConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int boudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
+        public MIBELIABenqConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int baudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
         {
             lock (_locker)
             {
@@ -109,13 +109,13 @@ namespace mibelia
                 Peer = comPort;
                 _comPort = comPort;
                 _synced = synced;
-                _boudrate = boudrate;
+                _baudrate = baudrate;
                 _parity = parity;
                 _databits = databits;
                 _stopBits = stopbits;
                 _readTimeout = timeout;
                 _communicationMethod = (int)ConnectionMethod.CommunicationMethodSerial;
-                _comConnection = new MIBELIAComConnection(_comPort, _boudrate, _readTimeout, _parity, _databits, stopbits);
+                _comConnection = new MIBELIAComConnection(_comPort, _baudrate, _readTimeout, _parity, _databits, stopbits);
                 _isConnected = false;
 
                 logger.Info(string.Format("   + using port {0}\n", _comPort));

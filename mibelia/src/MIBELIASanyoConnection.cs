@@ -9,8 +9,8 @@ namespace mibelia
     /// </summary>
     public class MIBELIASanyoConnection : MIBELIABenqConnection
     {
-        public MIBELIASanyoConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int boudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
-            : base(extlogger, comPort, timeout, synced, boudrate, parity, databits, stopbits)
+        public MIBELIASanyoConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int baudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
+            : base(extlogger, comPort, timeout, synced, baudrate, parity, databits, stopbits)
         {
         }
 

@@ -391,8 +391,8 @@ namespace mibelia
 
             try
             {
-                char seperator = ' ';
-                string[] substrings = commandList.Split(seperator);
+                char separator = ' ';
+                string[] substrings = commandList.Split(separator);
 
                 Barrier barrier = new Barrier(numConnections);
 

@@ -10,7 +10,7 @@ namespace mibelia
     {
         private MIBELIAComConnection _comConnection;
         private string _comPort;
-        private int _boudrate;
+        private int _baudrate;
         private Parity _parity;
         private int _databits;
         private StopBits _stopBits;
@@ -92,7 +92,7 @@ namespace mibelia
         /// Serial constructor: only builds the COM object; the port is not opened until Open is
         /// called. timeout is passed to the COM link as its read timeout.
         /// </summary>
-        public MIBELIAViewsonicConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int boudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
+        public MIBELIAViewsonicConnection(mibelia.LogBase.Logger extlogger, string comPort, int timeout = 3000, bool synced = true, int baudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
         {
             lock (_locker)
             {
@@ -100,13 +100,13 @@ namespace mibelia
                 Peer = comPort;
                 _comPort = comPort;
                 _synced = synced;
-                _boudrate = boudrate;
+                _baudrate = baudrate;
                 _parity = parity;
                 _databits = databits;
                 _stopBits = stopbits;
                 _readTimeout = timeout;
                 _communicationMethod = (int)MIBELIAConnectionType.ConnectionViaCOM;
-                _comConnection = new MIBELIAComConnection(_comPort, _boudrate, _readTimeout, _parity, _databits, stopbits);
+                _comConnection = new MIBELIAComConnection(_comPort, _baudrate, _readTimeout, _parity, _databits, stopbits);
                 _isConnected = false;
 
                 logger.Info(String.Format("   + using port {0}\n", _comPort));

@@ -18,7 +18,7 @@ namespace mibelia.ViewModels
     /// </summary>
     public class DirectWallControlViewModel_Viewsonic : MIBELIAViewModelBase
     {
-        MIBELIAConfiguration _mibeLiaConfig;
+        MIBELIAConfiguration _mibeliaConfig;
         MIBELIAToViewsonic _mibeliaToViewsonic;
 
         readonly DelegateCommand<string> _clickOnButtonCommand;
@@ -85,14 +85,14 @@ namespace mibelia.ViewModels
 
         public MIBELIAConfiguration MIBELIAConfig
         {
-            get { return _mibeLiaConfig; }
+            get { return _mibeliaConfig; }
             set
             {
                 // Takes the lock so a running command never reads a half-swapped configuration
                 // reference through CommandDelay or ReadTimeout.
                 lock (_locker)
                 {
-                    _mibeLiaConfig = value;
+                    _mibeliaConfig = value;
                 }
             }
         }

@@ -654,11 +654,11 @@ namespace mibelia.Views
                 // the slider minimum is raised to it. Without an image source this throws and the
                 // minimum falls back to 0.1.
                 double widthMaximum = this.ScrollViewer_ZommableImage.ActualWidth / this.ZoomableImage.Source.Width;
-                double heigthMaximum = this.ScrollViewer_ZommableImage.ActualHeight / this.ZoomableImage.Source.Height;
+                double heightMaximum = this.ScrollViewer_ZommableImage.ActualHeight / this.ZoomableImage.Source.Height;
 
                 double hMaximum = widthMaximum;
-                if (hMaximum > heigthMaximum)
-                    hMaximum = heigthMaximum;
+                if (hMaximum > heightMaximum)
+                    hMaximum = heightMaximum;
 
                 if (this.Zoom.Value < hMaximum)
                     this.Zoom.Value = hMaximum;
