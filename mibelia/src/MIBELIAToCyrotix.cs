@@ -278,10 +278,9 @@ public partial class MIBELIAToCyrotix
                 answer += conn.ReadExisting();
             }
 
-            if (String.IsNullOrEmpty(TrimAnswer(answer)))
+            answer = TrimAnswer(answer);
+            if (String.IsNullOrEmpty(answer))
                 answer = "ERR";
-            else
-                answer = TrimAnswer(answer);
 
             log += $"{answer}\n";
         }
